@@ -14,7 +14,7 @@ namespace AlveBex
 {
     internal sealed partial class GitHubReleaseClient : IDisposable
     {
-        async Task DeleteOlderManifestAssetsAsync(RepositoryRef repository, GitHubRelease release, long previousId, string token)
+        async Task RestoreReleaseIndexAsync(RepositoryRef repository, GitHubRelease release, long previousId, string token)
         {
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
             {
@@ -34,7 +34,7 @@ namespace AlveBex
     internal static class AppPaths
     {
         public const string ConfigFileName = "AlveBex.json";
-        public const string WorkDirectoryName = ".alvebex";
+        public const string WorkDirectoryName = ".brinevan-updater";
         public const string InstalledManifestFileName = "installed-manifest.json";
         public const string LegacyManifestAssetName = "manifest.json";
         public const string ManifestAssetPrefix = "manifest-";
@@ -75,17 +75,17 @@ namespace AlveBex
 
         public static string ConfigPath
         {
-            get { return AlveBex.FileSystemPath(Path.Combine(RootDirectory, ConfigFileName)); }
+            get { return Brinevan.Updater.FileSystemPath(Path.Combine(RootDirectory, ConfigFileName)); }
         }
 
         public static string WorkDirectory
         {
-            get { return AlveBex.FileSystemPath(Path.Combine(RootDirectory, WorkDirectoryName)); }
+            get { return Brinevan.Updater.FileSystemPath(Path.Combine(RootDirectory, WorkDirectoryName)); }
         }
 
         public static string InstalledManifestPath
         {
-            get { return AlveBex.FileSystemPath(Path.Combine(WorkDirectory, InstalledManifestFileName)); }
+            get { return Brinevan.Updater.FileSystemPath(Path.Combine(WorkDirectory, InstalledManifestFileName)); }
         }
 
         public static string ExecutableRelativePath
@@ -169,8 +169,8 @@ namespace AlveBex
                 if (config == null) throw new InvalidDataException(Brinevan.Locale.T("Пустой конфиг апдейтера."));
                 // The source repository and tag are always overwritten after loading, so values in
                 // the file have no effect.
-                config.Repository = "example-owner/example-repo";
-                config.ReleaseTag = "client-latest";
+                config.Repository = EmbeddedUpdateSource.Repository;
+                config.ReleaseTag = EmbeddedUpdateSource.ReleaseTag;
 
                 if (config.ExcludedExtensions == null) config.ExcludedExtensions = "";
                 // Null is kept apart from empty here: a missing directory list falls back to
@@ -191,7 +191,7 @@ namespace AlveBex
             if (config == null) throw new ArgumentNullException("config");
             // Rejects a config whose source differs from the built-in one. Only the filter
             // settings and PreserveIni are saved, so the source fields never reach the file.
-            if (config.Repository != "example-owner/example-repo" || config.ReleaseTag != "client-latest")
+            if (config.Repository != EmbeddedUpdateSource.Repository || config.ReleaseTag != EmbeddedUpdateSource.ReleaseTag)
                 throw new InvalidDataException(Brinevan.Locale.T("Источник GitHub встроен в апдейтер. Для его изменения нужна новая сборка."));
             JsonStore.SaveAtomic(AppPaths.ConfigPath, new
             {
@@ -284,7 +284,7 @@ namespace AlveBex
             // both coming from Path.GetFullPath and so using Windows separators.
             var rootFull = Path.GetFullPath(root).TrimEnd('\\');
             if (string.Equals(rootFull, AppPaths.RootDirectory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) relative = AppPaths.LocalGamePath(relative);
-            return AlveBex.SafePath(root, relative);
+            return Brinevan.Updater.SafePath(root, relative);
         }
 
         public static string MakeRelative(string root, string fullPath)
@@ -485,7 +485,7 @@ namespace AlveBex
                 var item = manifest.Files[i];
                 if (item == null) throw new InvalidDataException(Brinevan.Locale.T("Пустая запись файла в манифесте."));
                 item.Path = PathSafety.NormalizeRelative(item.Path);
-                AlveBex.SafePath(AppPaths.RootDirectory, item.Path);
+                Brinevan.Updater.SafePath(AppPaths.RootDirectory, item.Path);
                 if (PathSafety.IsProtectedUpdaterPath(item.Path)) throw new InvalidDataException(Brinevan.Locale.T("Манифест пытается заменить служебный файл апдейтера: ") + item.Path);
                 // The set ignores case, so "Data/A.u" and "data/a.u" count as duplicates, matching
                 // Windows file name behaviour.
@@ -552,7 +552,7 @@ namespace AlveBex
             // see the raw manifest spelling.
             foreach (var deleted in manifest.DeletedFiles)
             {
-                AlveBex.SafePath(AppPaths.RootDirectory, deleted);
+                Brinevan.Updater.SafePath(AppPaths.RootDirectory, deleted);
                 if (PathSafety.IsProtectedUpdaterPath(deleted) || paths.Contains(deleted)) throw new InvalidDataException(Brinevan.Locale.T("Небезопасное удаление: ") + deleted);
             }
         }
@@ -596,12 +596,13 @@ namespace AlveBex
         public string ExcludedDirectories { get; set; }
         public bool PreserveIni { get; set; }
         public bool DeleteMissingFiles { get; set; }
+        public string Token { get; set; }
 
         public UpdaterConfig()
         {
-            Repository = "example-owner/example-repo";
+            Repository = EmbeddedUpdateSource.Repository;
             PreserveIni = true;
-            ReleaseTag = "client-latest";
+            ReleaseTag = EmbeddedUpdateSource.ReleaseTag;
             ExcludedExtensions = ".log, .tmp, .bak, .old, .dmp";
             ExcludedDirectories = "Screenshots";
         }

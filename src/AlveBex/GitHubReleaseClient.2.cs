@@ -17,7 +17,7 @@ namespace AlveBex
         /// The returned response is owned by the caller, who must dispose it; every rejected
         /// response is disposed here.
         /// </summary>
-        public async Task<HttpResponseMessage> OpenAssetRangeAsync(GitHubAsset asset, long offset, long length, CancellationToken token)
+        public async Task<HttpResponseMessage> OpenRangeAsync(GitHubAsset asset, long offset, long length, CancellationToken token)
         {
             // Written as offset > size - length rather than offset + length > size so the check
             // cannot overflow. For example, with size 100, offset 90 and length 10 pass, while
@@ -125,7 +125,7 @@ namespace AlveBex
             }
         }
 
-        public async Task<GitHubRelease> GetReleaseByTagAsync(RepositoryRef repository, string tag, string token, CancellationToken cancellationToken, bool publicMetadata)
+        private async Task<GitHubRelease> GetReleaseApiAsync(RepositoryRef repository, string tag, string token, CancellationToken cancellationToken, bool publicMetadata)
         {
             string path = "https://api.github.com/repos/" + Escape(repository.Owner) + "/" + Escape(repository.Name) +
                           "/releases/tags/" + Escape(tag);
@@ -196,7 +196,7 @@ namespace AlveBex
             }
         }
 
-        public async Task<byte[]> DownloadAssetBytesAsync(GitHubAsset asset, string token, CancellationToken cancellationToken)
+        public async Task<byte[]> DownloadAssetBytesAsync(GitHubAsset asset, string token = null, CancellationToken cancellationToken = default)
         {
             if (asset == null || string.IsNullOrWhiteSpace(asset.browser_download_url))
             {
@@ -225,7 +225,7 @@ namespace AlveBex
             {
                 try
                 {
-                    await DownloadAssetOnceAsync(asset, destination, progress, cancellationToken).ConfigureAwait(false);
+                    await DownloadAssetOnceAsync(asset, token, destination, progress, cancellationToken).ConfigureAwait(false);
                     return;
                 }
                 catch (Exception ex) when (transferAttempt == 0 && (ex is IOException || ex is HttpRequestException))
@@ -235,46 +235,6 @@ namespace AlveBex
                     if (cancellationToken.IsCancellationRequested)
                     {
                         throw;
-                    }
-                }
-            }
-        }
-
-        async Task DownloadAssetOnceAsync(GitHubAsset asset, string destination, Action<long, long> progress, CancellationToken cancellationToken)
-        {
-            using (HttpResponseMessage response = await SendAsync(HttpMethod.Get, asset.browser_download_url, null, null, null, cancellationToken).ConfigureAwait(false))
-            {
-                if (!response.IsSuccessStatusCode)
-                {
-                    EnsureSuccess(response, "");
-                }
-                using (Stream source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (FileStream target = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, FileOptions.Asynchronous))
-                {
-                    byte[] buffer = new byte[524288];
-                    long totalRead = 0;
-                    while (true)
-                    {
-                        int read = await source.ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false);
-                        if (read <= 0)
-                        {
-                            break;
-                        }
-                        await target.WriteAsync(buffer, 0, read, cancellationToken).ConfigureAwait(false);
-                        totalRead += read;
-                        if (progress != null)
-                        {
-                            // Progress reports the cumulative bytes after every chunk, against the
-                            // size from the release listing.
-                            progress(totalRead, asset.size);
-                        }
-                    }
-                    await target.FlushAsync(cancellationToken).ConfigureAwait(false);
-                    // An asset size of 0 skips the length check, so a listing without a size still
-                    // downloads.
-                    if (asset.size > 0 && totalRead != asset.size)
-                    {
-                        throw new InvalidDataException("GitHub download: загружено " + totalRead + " из " + asset.size + " байт.");
                     }
                 }
             }

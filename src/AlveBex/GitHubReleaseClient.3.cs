@@ -10,7 +10,7 @@ namespace AlveBex
 {
     internal sealed partial class GitHubReleaseClient : IDisposable
     {
-        public async Task DownloadAssetAsync(GitHubAsset asset, string token, string destination, Action<long, long> progress, CancellationToken cancellationToken)
+        private async Task DownloadAssetOnceAsync(GitHubAsset asset, string token, string destination, Action<long, long> progress, CancellationToken cancellationToken)
         {
             if (asset == null || string.IsNullOrWhiteSpace(asset.browser_download_url))
             {
@@ -56,69 +56,7 @@ namespace AlveBex
             }
         }
 
-        public async Task DownloadAssetRangeAsync(GitHubAsset asset, string token, long offset, long length, string destination, Action<long, long> progress, CancellationToken cancellationToken)
-        {
-            if (asset == null || string.IsNullOrWhiteSpace(asset.browser_download_url))
-            {
-                throw new InvalidDataException(Locale.T("У release asset отсутствует ссылка на скачивание."));
-            }
-            // The third test keeps offset + length from overflowing long, so the later sum and the
-            // inclusive end stay valid.
-            if (offset < 0 || length <= 0 || offset > long.MaxValue - length)
-            {
-                throw new ArgumentOutOfRangeException("offset");
-            }
-            // A size of zero or less is taken as unknown, and the bounds check is skipped.
-            if (asset.size > 0 && offset + length > asset.size)
-            {
-                throw new InvalidDataException(Locale.T("Диапазон выходит за границы asset ") + asset.name + ".");
-            }
-            string directory = Path.GetDirectoryName(destination);
-            if (!string.IsNullOrEmpty(directory))
-            {
-                Directory.CreateDirectory(directory);
-            }
-            // HTTP byte ranges are inclusive at both ends: offset 100 with length 50 requests
-            // bytes 100 through 149.
-            long last = offset + length - 1;
-            using (HttpResponseMessage response = await SendAsync(HttpMethod.Get, asset.browser_download_url, null, HttpCompletionOption.ResponseHeadersRead, token, cancellationToken, offset, last).ConfigureAwait(continueOnCapturedContext: false))
-            {
-                // Only 206 is accepted. A 200 here means the server ignored the Range header and
-                // would stream the whole package, so the download stops before any body is read.
-                if (response.StatusCode != HttpStatusCode.PartialContent)
-                {
-                    throw new InvalidDataException(Locale.T("GitHub не вернул частичный ответ для ") + asset.name + ": HTTP " + (int)response.StatusCode + Locale.T(". Обновление остановлено, чтобы не скачивать весь пакет."));
-                }
-                ContentRangeHeaderValue range = response.Content.Headers.ContentRange;
-                // The server must echo exactly the requested inclusive span; a range that is
-                // missing, open-ended or shifted would write the wrong bytes under the right file
-                // name.
-                if (range == null || !range.From.HasValue || !range.To.HasValue || range.From.Value != offset || range.To.Value != last)
-                {
-                    throw new InvalidDataException(Locale.T("GitHub вернул неверный диапазон для ") + asset.name + ".");
-                }
-                using (Stream source = await response.Content.ReadAsStreamAsync().ConfigureAwait(continueOnCapturedContext: false))
-                using (FileStream target = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, FileOptions.SequentialScan))
-                {
-                    if (progress != null)
-                    {
-                        progress(0L, length);
-                    }
-                    // The copy is bounded by length, so a longer body cannot grow the part file
-                    // past the requested span.
-                    await CopyExactAsync(source, target, length, progress, cancellationToken, false).ConfigureAwait(continueOnCapturedContext: false);
-                }
-            }
-            // Re-checking the length on disk catches a body that ended early, after the streams
-            // are closed and flushed.
-            long received = new FileInfo(destination).Length;
-            if (received != length)
-            {
-                throw new InvalidDataException(Locale.T("Часть ") + asset.name + Locale.T(" скачана не полностью. Ожидалось ") + length + Locale.T(", получено ") + received + ".");
-            }
-        }
-
-        public async Task<GitHubAsset> UploadAssetAsync(RepositoryRef repository, GitHubRelease release, string assetName, string filePath, string token, CancellationToken cancellationToken)
+        public async Task<GitHubAsset> UploadFileAsync(RepositoryRef repository, GitHubRelease release, string assetName, string filePath, string token, CancellationToken cancellationToken)
         {
             RequireToken(token);
             string url = "https://uploads.github.com/repos/" + Escape(repository.Owner) + "/" + Escape(repository.Name) + "/releases/" + release.id + "/assets?name=" + Uri.EscapeDataString(assetName);
@@ -144,7 +82,7 @@ namespace AlveBex
             }
         }
 
-        public async Task<GitHubAsset> UploadAssetBytesAsync(RepositoryRef repository, GitHubRelease release, string assetName, byte[] bytes, string token, CancellationToken cancellationToken)
+        public async Task<GitHubAsset> UploadBytesAsync(RepositoryRef repository, GitHubRelease release, string assetName, byte[] bytes, string token, CancellationToken cancellationToken)
         {
             RequireToken(token);
             string url = "https://uploads.github.com/repos/" + Escape(repository.Owner) + "/" + Escape(repository.Name) + "/releases/" + release.id + "/assets?name=" + Uri.EscapeDataString(assetName);

@@ -8,14 +8,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace AlveBex
 {
     internal sealed partial class GitHubReleaseClient : IDisposable
     {
-        public async Task<GitHubAsset> UpdateAssetNameAsync(RepositoryRef repository, long assetId, string name, string token, CancellationToken cancellationToken)
+        public async Task<GitHubAsset> RenameAssetAsync(RepositoryRef repository, long assetId, string name, string token, CancellationToken cancellationToken)
         {
             // The token is checked before the URL is built or any request is sent.
             RequireToken(token);
@@ -50,7 +48,7 @@ namespace AlveBex
             }
         }
 
-        private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, HttpContent content, HttpCompletionOption? completionOption, string token, CancellationToken cancellationToken, long? rangeFrom, long? rangeTo)
+        private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, HttpContent content, HttpCompletionOption? completionOption, string token, CancellationToken cancellationToken, long? rangeFrom = null, long? rangeTo = null)
         {
             for (int attempt = 0; ; attempt++)
             {
@@ -98,13 +96,13 @@ namespace AlveBex
             }
         }
 
-        private static async Task CopyNetworkAsync(Stream input, Stream output, long totalBytes, Action<long, long> progress, CancellationToken cancellationToken)
+        private static async Task CopyToAsync(Stream input, Stream output, long totalBytes, Action<long, long> progress, CancellationToken cancellationToken)
         {
             // The copy runs until the stream ends, because totalBytes is only passed to progress
             // and does not limit the copy.
             byte[] buffer = new byte[1024 * 1024]; long copied = 0; while (true) { int read = await ReadNetworkAsync(input, buffer, buffer.Length, cancellationToken).ConfigureAwait(false); if (read <= 0) break; await output.WriteAsync(buffer, 0, read, cancellationToken).ConfigureAwait(false); copied += read; if (progress != null) progress(copied, totalBytes); }
         }
-        private static async Task CopyExactAsync(Stream input, Stream output, long bytesToCopy, Action<long, long> progress, CancellationToken cancellationToken, bool network)
+        internal static async Task CopyExactAsync(Stream input, Stream output, long bytesToCopy, Action<long, long> progress, CancellationToken cancellationToken, bool network)
         {
             byte[] buffer = new byte[1024 * 1024]; long copied = 0;
             // The loop stops at exactly bytesToCopy even if the stream has more. For example, 2.5

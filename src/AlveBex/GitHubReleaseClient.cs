@@ -115,7 +115,7 @@ namespace AlveBex {
       }
       throw limit;
     }
-    private async Task<byte[]> ReadRangeAsync(GitHubAsset asset, long offset,
+    internal async Task<byte[]> ReadRangeAsync(GitHubAsset asset, long offset,
         int length, CancellationToken token) {
       using (await Transfers.EnterAsync(token).ConfigureAwait(false))
       using (var response = await OpenRangeAsync(asset, offset, length,
@@ -174,6 +174,109 @@ namespace AlveBex {
         // crash.
         file.Flush(true);
       }
+    }
+    internal const string ReleaseIndexName = "release-index.json";
+    internal const string ReleaseIndexPreviousName = "release-index.previous.json";
+    internal const string ReleaseIndexPendingPrefix = "release-index.pending-";
+    private const int MaximumIndexBytes = 4 * 1024 * 1024;
+    private readonly HttpClient _http;
+    private readonly bool _publicMetadata;
+    internal readonly TransferSlots Transfers = new TransferSlots();
+    internal Func<DateTimeOffset> MetadataClock = () => DateTimeOffset.UtcNow;
+    // The anonymous quota belongs to the machine, not to one client, so its cooldown is shared.
+    private static GitHubRateLimitException AnonymousLimit;
+    private static DateTimeOffset AnonymousRetryAt;
+    public GitHubReleaseClient() : this(new HttpClientHandler(), true) { }
+    // publicMetadata sends anonymous reads through the public index and the shared cache;
+    // without it they go straight to the REST API.
+    internal GitHubReleaseClient(HttpMessageHandler handler, bool publicMetadata) {
+      _http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
+      _publicMetadata = publicMetadata;
+    }
+    public void Dispose() { _http.Dispose(); }
+    internal static void ResetMetadataCache() {
+      lock (MetadataLock) {
+        Metadata.Clear();
+        AnonymousLimit = null;
+        AnonymousRetryAt = default(DateTimeOffset);
+      }
+    }
+    /// <summary>Returns null when the tag does not exist. Reads with a token bypass the cache.</summary>
+    public Task<GitHubRelease> GetReleaseAsync(RepositoryRef repository, string tag,
+        string token = null, CancellationToken ct = default(CancellationToken)) {
+      if (_publicMetadata && string.IsNullOrWhiteSpace(token))
+        return GetPublicReleaseAsync(repository, tag, ct);
+      return GetReleaseApiAsync(repository, tag, token, ct,
+        string.IsNullOrWhiteSpace(token));
+    }
+    private static GitHubRelease CopyRelease(GitHubRelease release) {
+      if (release == null) return null;
+      return new GitHubRelease {
+        id = release.id, tag_name = release.tag_name,
+        assets = (release.assets ?? new List<GitHubAsset>()).Select(asset =>
+          new GitHubAsset { id = asset.id, name = asset.name, size = asset.size,
+            browser_download_url = asset.browser_download_url }).ToList()
+      };
+    }
+    internal Task DownloadResumableRangeAsync(GitHubAsset asset, long offset,
+        long length, string destination, Action<long, long> progress,
+        CancellationToken token) {
+      return RunWithTransferRetryAsync(async () => {
+        await DownloadRangeOnceAsync(asset, offset, length, destination, progress,
+          token).ConfigureAwait(false);
+        return true;
+      }, token);
+    }
+    public Task DownloadAssetToFileAsync(GitHubAsset asset, string token,
+        string destination, CancellationToken ct) {
+      return DownloadAssetAsync(asset, token, destination, null, ct);
+    }
+    private static bool IsReleaseIndexAsset(string name) {
+      return name != null && (name == ReleaseIndexName ||
+        name == ReleaseIndexPreviousName ||
+        name.StartsWith(ReleaseIndexPendingPrefix, StringComparison.Ordinal));
+    }
+    private static Exception InvalidIndex() {
+      return new InvalidDataException(Locale.T("GitHub вернул некорректный индекс release."));
+    }
+    private static void EnsureSuccess(HttpResponseMessage response, string body) {
+      if (response.IsSuccessStatusCode) return;
+      string message = (body ?? "").Trim();
+      try {
+        var fields = JsonStore.Deserialize<Dictionary<string, object>>(message);
+        object value;
+        if (fields != null && fields.TryGetValue("message", out value) && value != null)
+          message = value.ToString().Trim();
+      }
+      catch (ArgumentException) { }
+      catch (InvalidOperationException) { }
+      throw new HttpRequestException("GitHub: HTTP " + (int)response.StatusCode +
+        (message.Length == 0 ? "" : " " + message));
+    }
+    private static void RequireToken(string token) {
+      if (string.IsNullOrWhiteSpace(token))
+        throw new InvalidOperationException(Locale.T("Введите GitHub token."));
+    }
+    private static string Escape(string value) {
+      return Uri.EscapeDataString(value ?? "");
+    }
+    private static string AssetUrl(RepositoryRef repository, string tag, string name) {
+      return "https://github.com/" + Escape(repository.Owner) + "/" +
+        Escape(repository.Name) + "/releases/download/" + Escape(tag) + "/" +
+        Escape(name);
+    }
+    private static bool IsNameResolutionFailure(Exception exception) {
+      for (var current = exception; current != null; current = current.InnerException) {
+        var web = current as WebException;
+        if (web != null && web.Status == WebExceptionStatus.NameResolutionFailure)
+          return true;
+        var socket = current as System.Net.Sockets.SocketException;
+        if (socket != null && (socket.SocketErrorCode == System.Net.Sockets.SocketError.HostNotFound ||
+            socket.SocketErrorCode == System.Net.Sockets.SocketError.TryAgain ||
+            socket.SocketErrorCode == System.Net.Sockets.SocketError.NoData))
+          return true;
+      }
+      return false;
     }
   }
 }

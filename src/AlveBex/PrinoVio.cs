@@ -134,7 +134,7 @@ namespace AlveBex
 			// serialized manifest. A manifest with any identity field changed gets a fresh
 			// directory, so receipts never carry over between manifests.
 			string identity = HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(payload)).Substring(0, 32);
-			directory = Updater.SafePath(AppPaths.RootDirectory, ".alvebex/downloads/state-" + identity);
+			directory = Updater.SafePath(AppPaths.RootDirectory, AppPaths.WorkDirectoryName + "/downloads/state-" + identity);
 		}
 
 		internal UpdateManifest Baseline()
@@ -462,9 +462,13 @@ namespace AlveBex
 		internal double Sample()
 		{
 			long idle, kernel, user;
-			// If the system call fails, the method returns 0.8.
-			if (!GetSystemTimes(out idle, out kernel, out user))
-				return 0.8;
+			// If the system call fails, or the system has none, the method returns 0.8.
+			try
+			{
+				if (!GetSystemTimes(out idle, out kernel, out user))
+					return 0.8;
+			}
+			catch (EntryPointNotFoundException) { return 0.8; }
 			// Kernel time includes idle time, so this sum is the whole elapsed CPU time.
 			long total = kernel + user;
 			long elapsed = total - previousTotal;

@@ -475,7 +475,7 @@ namespace AlveBex
                     // scanned. The excluded check is applied to both the local and the published
                     // form of the path.
                     if (!relativeDir.Equals(".git", StringComparison.OrdinalIgnoreCase) && !relativeDir.StartsWith(".git/", StringComparison.OrdinalIgnoreCase)
-                        && !relativeDir.Equals(".alvebex", StringComparison.OrdinalIgnoreCase) && !relativeDir.StartsWith(".alvebex/", StringComparison.OrdinalIgnoreCase)
+                        && !relativeDir.Equals(AppPaths.WorkDirectoryName, StringComparison.OrdinalIgnoreCase) && !relativeDir.StartsWith(AppPaths.WorkDirectoryName + "/", StringComparison.OrdinalIgnoreCase)
                         && !directoryFilter.IsDirectoryExcluded(relativeDir) && !directoryFilter.IsDirectoryExcluded(AppPaths.PublishedGamePath(relativeDir.TrimEnd('/') + "/").TrimEnd('/')))
                     {
                         FileAttributes attrs = File.GetAttributes(directories[index]);

@@ -114,7 +114,7 @@ namespace AlveBex
                 // folder is exactly what is broken, the separate user-local log remains available.
                 try
                 {
-                    var clientLog = Updater.SafePath(AppPaths.RootDirectory, ".alvebex/update-error.log");
+                    var clientLog = Updater.SafePath(AppPaths.RootDirectory, AppPaths.WorkDirectoryName + "/update-error.log");
                     WriteDiagnostic(clientLog, entry.ToString());
                     return DisplayPath(clientLog);
                 }
@@ -422,11 +422,8 @@ namespace AlveBex
                 // characters and nesting never matter. CreateNew fails if a leftover with the same
                 // number exists.
                 var newPath = Path.Combine(stagedDirectory, fileIndex.ToString("00000000") + ".bin");
-                using (var output = new FileStream(newPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan))
+                JoinAndVerify(file, newPath, FileMode.CreateNew, delegate (int chunkIndex, Stream output)
                 {
-                    for (var chunkIndex = 0; chunkIndex < file.Chunks.Count; chunkIndex++)
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
                         var chunk = file.Chunks[chunkIndex];
                         // A chunk without a zip entry name is a raw byte range downloaded into its
                         // own part file.
@@ -440,7 +437,7 @@ namespace AlveBex
                                 throw new InvalidDataException(Locale.T("Некорректный размер скачанной части ") + file.Path + ".");
                             using (var rangeInput = new FileStream(rangePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan))
                                 CopyStream(rangeInput, output, cancellationToken);
-                            continue;
+                            return;
                         }
                         var archivePath = Path.Combine(bundlesDirectory, chunk.Bundle);
                         using (var input = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -454,14 +451,7 @@ namespace AlveBex
                             using (var partStream = entry.Open())
                                 CopyStream(partStream, output, cancellationToken);
                         }
-                    }
-                }
-                var actual = new FileInfo(newPath);
-                var actualHash = HashUtil.ComputeSha256(newPath);
-                // Size and SHA-256 of the assembled file must both match the manifest. Otherwise
-                // nothing is added to the result and installation does not happen.
-                if (actual.Length != file.Size || !string.Equals(actualHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException(Locale.T("SHA-256 или размер не совпал для ") + file.Path + Locale.T(". Файл не будет установлен."));
+                }, cancellationToken);
                 result[file.Path] = newPath;
                 if (ShouldReportFileProgress(changedIndex + 1, changed.Count))
                 {
@@ -471,6 +461,28 @@ namespace AlveBex
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Writes the chunks of one file into newPath, each through copyChunk, then checks the
+        /// result against the manifest. StageAndVerify and ResumableFiles share it.
+        /// </summary>
+        internal static void JoinAndVerify(UpdateFileRecord file, string newPath, FileMode mode, Action<int, Stream> copyChunk, CancellationToken cancellationToken)
+        {
+            using (var output = new FileStream(newPath, mode, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan))
+            {
+                for (var chunkIndex = 0; chunkIndex < file.Chunks.Count; chunkIndex++)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    copyChunk(chunkIndex, output);
+                }
+            }
+            var actual = new FileInfo(newPath);
+            var actualHash = HashUtil.ComputeSha256(newPath);
+            // Size and SHA-256 of the assembled file must both match the manifest. Otherwise
+            // nothing is added to the result and installation does not happen.
+            if (actual.Length != file.Size || !string.Equals(actualHash, file.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException(Locale.T("SHA-256 или размер не совпал для ") + file.Path + Locale.T(". Файл не будет установлен."));
         }
 
         internal static void ApplyTransaction(string rootDirectory, string installedManifestPath, UpdateManifest manifest, List<UpdateFileRecord> changed, List<string> obsolete, Dictionary<string, string> stagedFiles, string rollbackDirectory)
@@ -661,7 +673,7 @@ namespace AlveBex
             return latestManifest ?? legacyManifest;
         }
 
-        static void CopyStream(Stream input, Stream output, CancellationToken cancellationToken)
+        internal static void CopyStream(Stream input, Stream output, CancellationToken cancellationToken)
         {
             var buffer = new byte[1024 * 1024];
             while (true)
@@ -829,7 +841,7 @@ namespace AlveBex
             // The game is checked before the lock is taken, so a running game fails fast without
             // creating work files.
             Updater.EnsureGameClosed(AppPaths.RootDirectory);
-            Updater.SafePath(AppPaths.RootDirectory, ".alvebex/downloads");
+            Updater.SafePath(AppPaths.RootDirectory, AppPaths.WorkDirectoryName + "/downloads");
             AppPaths.EnsureWorkDirectory();
             // The lock is held for the whole update, which stops two updaters writing the same
             // client folder.
@@ -1058,7 +1070,7 @@ namespace AlveBex
 
         internal static FileStream AcquireUpdateLock()
         {
-            var path = Updater.SafePath(AppPaths.RootDirectory, ".alvebex/update.lock");
+            var path = Updater.SafePath(AppPaths.RootDirectory, AppPaths.WorkDirectoryName + "/update.lock");
             try
             {
                 // FileShare.None makes a second updater on the same folder fail with a sharing

@@ -2,7 +2,7 @@ namespace AlveBex
 {
     internal static class EmbeddedUpdateSource
     {
-        internal const string Repository = "sample-owner/client-updates";
+        internal const string Repository = "sample-owner/upd";
         internal const string ReleaseTag = "client-latest";
         /// <summary>
         /// Built from Repository and ReleaseTag, so changing either also changes this release page

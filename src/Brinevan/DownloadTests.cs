@@ -285,6 +285,9 @@ namespace Brinevan
     {
      // Junctions at an unchanged receipt and at an unchanged client file make any probe of them
      // throw. Planning passes only if it never touches them.
+     // The junctions are made with cmd.exe mklink, so they exist on Windows only.
+     if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+     {
      CreatePlanningJunction(root,goodReceipt,junctionRoot);
      CreatePlanningJunction(root,localFiles[1],junctionRoot);
      // These independent probes pin the test's premise while retaining safe paths for every later planning assertion.
@@ -292,6 +295,7 @@ namespace Brinevan
      try{journal.Completed(manifest.Files[0]);}catch(IOException){receiptProbeRejected=true;}
      try{PathSafety.ResolveUnderRoot(root,manifest.Files[1].Path);}catch(IOException){clientPathProbeRejected=true;}
      assert(receiptProbeRejected&&clientPathProbeRejected,"poison fixtures reject direct receipt and mapped client-path probes");
+     }
      // The exclusive lock makes any read of the first unchanged file fail, so the next two asserts
      // prove that it is never opened.
      using(var protectLocalState=new FileStream(localFiles[0],FileMode.Open,FileAccess.ReadWrite,FileShare.None))
@@ -310,6 +314,7 @@ namespace Brinevan
      Directory.CreateDirectory(Path.GetDirectoryName(unchangedReceipt));
      try
      {
+      if(Environment.OSVersion.Platform==PlatformID.Win32NT)
       CreatePlanningJunction(root,unchangedReceipt,junctionRoot);
       assert(service.CheckAvailability(unchangedOnly,CancellationToken.None)==UpdateAvailability.Current,"an unchanged publication is current without probing any unchanged receipt or mapped client path");
      }finally{RemovePlanningJunction(root,unchangedReceipt);}
@@ -452,6 +457,8 @@ namespace Brinevan
   }
   private static void PlanningOwnedPath(string root,string path)
   {
+   // The check is written for Windows paths with backslash separators, so it runs on Windows only.
+   if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return;
    // A trailing separator is added so that a sibling such as "root2" cannot pass the prefix check
    // for "root".
    var normalizedRoot=Path.GetFullPath(root).TrimEnd('\\')+"\\";

@@ -134,8 +134,12 @@ namespace Brinevan
             // have been replaced. The assert then requires a.bin restored from the backups and
             // installed.json untouched, meaning the version file must not advance before every
             // file is in place.
+            // Only Windows refuses File.Replace on a file that is held open.
+            if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+            {
             bool failedSafely=false;using(var locked=new FileStream(Path.Combine(transactionClient,"b.bin"),FileMode.Open,FileAccess.Read,FileShare.Read)) try{UpdateService.ApplyTransaction(transactionClient,versionPath,new UpdateManifest(),transactionFiles,new List<string>(),transactionPayloads,transactionBackups);}catch(InvalidOperationException){failedSafely=true;}
             assert(failedSafely && File.ReadAllText(Path.Combine(transactionClient,"a.bin"))=="original a.bin" && File.ReadAllText(versionPath)=="original state","failed multi-file install rolls back files and does not advance installed version");
+            }
             SelectedPublishing(folder,sync,assert);
             // ClientRoot is cleared so the fixture folders do not leak into whatever runs next.
             AppPaths.ClientRoot=null;
@@ -159,7 +163,8 @@ namespace Brinevan
                 // opened, hashed or walked anything outside the explicit selection.
                 using(var lockedOutside=new FileStream(unselected,FileMode.Open,FileAccess.ReadWrite,FileShare.None))
                 using(var lockedNested=new FileStream(unselectedChild,FileMode.Open,FileAccess.ReadWrite,FileShare.None))
-                    selected=sync.ScanSelectedFiles(client,new[]{included1,included2,includedEmpty,included1.ToUpperInvariant()},extensions,directories,CancellationToken.None,false);
+                    // Windows file names ignore case, so there the upper-cased repeat names the same file.
+                    selected=sync.ScanSelectedFiles(client,new[]{included1,included2,includedEmpty,Environment.OSVersion.Platform==PlatformID.Win32NT?included1.ToUpperInvariant():included1},extensions,directories,CancellationToken.None,false);
                 assert(selected.IncludedFiles.Select(f=>f.RelativePath).SequenceEqual(new[]{"system/Interface.u","system/root.dll","system/chatfilter.ini"}),"selected publication hashes only the three requested files, deduplicates local paths and maps the selected game folder");
                 assert(selected.ExcludedPaths.Count==0 && selected.IncludedFiles[2].Size==0,"selected publication accepts a zero-byte file without scanning unselected locked files or directories");
                 RejectSelected(sync,client,new string[]{},extensions,directories,assert,"empty selection rejected");
@@ -174,6 +179,9 @@ namespace Brinevan
                 // Here systemLocal maps to system, so both local files would publish as
                 // system/Interface.u, and that collision must be rejected.
                 RejectSelected(sync,client,new[]{included1,otherGameFile},extensions,directories,assert,"different local files mapping to one published path rejected");
+                // The junction is made with cmd.exe mklink, so this check runs on Windows only.
+                if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+                {
                 // A directory junction exercises selected-path reparse validation without requiring symlink privileges.
                 string reparseTarget=Path.Combine(client,"reparse-target"),reparseLink=Path.Combine(client,"reparse-link");Directory.CreateDirectory(reparseTarget);File.WriteAllText(Path.Combine(reparseTarget,"payload.bin"),"fixture payload");
                 // mklink /J is a cmd built-in, hence the cmd.exe host; junctions need no symlink
@@ -192,6 +200,7 @@ namespace Brinevan
                 // The file itself is ordinary, but a reparse point in its parent chain must be
                 // enough for rejection.
                 RejectSelected(sync,client,new[]{Path.Combine(reparseLink,"payload.bin")},extensions,directories,assert,"selected normal file under a reparse parent rejected");
+                }
                 // A token that is already canceled has to stop the scan before any file is read.
                 bool canceled=false;try{sync.ScanSelectedFiles(client,new[]{included1,included2,includedEmpty},extensions,directories,new CancellationToken(true),false);}catch(OperationCanceledException){canceled=true;}
                 assert(canceled,"selected publication honors cancellation before reading files");

@@ -234,10 +234,10 @@ namespace Brinevan
 			profile.VersionCheck = cancellation => Task.FromResult(UpdaterAvailability.Current);
 			check = profile.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
-			profile.VersionCheck = cancellation => Task.Run<UpdaterAvailability>(() =>
+			profile.VersionCheck = cancellation => Task.Run(new Func<UpdaterAvailability>(() =>
 			{
 				throw new System.IO.IOException("Fixture offline");
-			});
+			}));
 			check = profile.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
 			assert(((TextBlock)window.FindName("StatusTitle")).Text ==
@@ -411,6 +411,8 @@ namespace Brinevan
 			VoiceUiStateCleanup.Run(clientRoot);
 			assert(File.Exists(liveFile) && File.ReadAllText(liveFile) == "active fixture",
 				"voice cleanup preserves a live process of any type, including the updater itself");
+			// Names match regardless of case only on a Windows file system.
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
 			assert(!File.Exists(staleFile),
 				"voice cleanup removes a stale numeric PID file regardless of filename case");
 			var preserved = true;
@@ -452,6 +454,8 @@ namespace Brinevan
 				FileAccess.Read, FileShare.Read))
 			{
 				VoiceUiStateCleanup.Run(lockedRoot, pid => false);
+				// Only Windows refuses the delete of a file held open.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
 				assert(File.Exists(lockedFile) && !File.Exists(removableFile),
 					"a locked stale voice file is retained without preventing cleanup of other stale files");
 			}
@@ -461,7 +465,8 @@ namespace Brinevan
 			var missingRoot = Path.Combine(folder, "voice-ui-missing");
 			VoiceUiStateCleanup.Run(missingRoot, pid => false);
 			assert(!Directory.Exists(missingRoot), "voice cleanup does not create a missing client or system directory");
-			Junction(folder, stalePid, assert);
+			// The junction fixture needs cmd.exe mklink /J (Windows).
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT) Junction(folder, stalePid, assert);
 		}
 
 		private static void Junction(string folder, int pid, Action<bool, string> assert)

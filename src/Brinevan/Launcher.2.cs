@@ -63,12 +63,6 @@ namespace Brinevan {
    repair.Click+=(_,__)=>{dialog.Close();CheckFiles(_,__);};
    dialog.ShowDialog();
   }
-  async Task ChooseLaunchOptions() {
-   var support=RendererSupport.Detect();
-   var ok=ShowLaunchOptions(support);
-   // The restart only happens when the player pressed Continue and the save succeeded.
-   if(ok) await RestartIfNeeded(()=>RestartWithLaunchOptions());
-  }
   internal bool ShowLaunchOptions(RendererSupport support){bool accepted=false;StackPanel panel;var dialog=Dialog(Locale.T("Выберите язык игры"),500,out panel);Description(panel,Locale.T("Выберите язык и способ отображения игры."));
    var language=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};panel.Children.Add(language);
    // The game language uses "e" for English and "ru" otherwise. Anything but "e" selects Russian.
@@ -114,6 +108,7 @@ namespace Brinevan {
    // Clip the home page to its current size so oversized banner images do not draw outside it.
    var hero=Find<Grid>("HomePage");hero.SizeChanged+=(_,__)=>hero.Clip=new System.Windows.Media.RectangleGeometry(new Rect(0,0,hero.ActualWidth,hero.ActualHeight));
    ConfigureDownloadProgress();
+   ConfigureBannerVideo();
    // Executable is overwritten on every start, so a value stored in settings is never used.
    settings=preview?new Settings():storage.LoadSettings();settings.Executable="system/l2.exe";AlveBex.AppPaths.ClientRoot=clientFolder;
    // With self-update on, the manifest source is always reset to the GitHub source and saved.

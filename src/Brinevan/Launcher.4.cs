@@ -33,120 +33,6 @@ using AlveBex;
 
 namespace Brinevan {
     public sealed partial class Launcher {
-        internal Task SendSupportAsync() {
-            return SendSupportMessageAsync(null, supportAttachment, supportInput, true);
-        }
-
-        internal Task SendSupportErrorAsync(string message) {
-            var attachment = supportAttachment;
-            // Error reports always carry their attachment with the second field set to 0. An
-            // existing draft attachment is copied with that field replaced, so the draft object
-            // itself stays unchanged.
-            attachment = attachment == null
-                ? MakeErrorAttachment(message, 0)
-                : new SupportChatAttachment(attachment.Content, 0, attachment.Nonce, attachment.Thumbnail, attachment.App, attachment.ErrorMac, attachment.ErrorSize);
-            return SendSupportMessageAsync(message, attachment, null, false);
-        }
-
-        private async Task SendSupportMessageAsync(
-            string message,
-            SupportChatAttachment attachment,
-            TextBox sendingInput,
-            bool clearDraft
-        ) {
-            // A null message means an ordinary send. The text comes from supportMessage when it is
-            // set, otherwise from the trimmed input box. Error reports always pass explicit text.
-            if (message == null) {
-                message = supportMessage == null ? supportInput.Text.Trim() : supportMessage.Text;
-            }
-            // An empty or whitespace-only text is allowed only when an attachment goes with it.
-            if (string.IsNullOrWhiteSpace(message) && attachment == null) {
-                SupportStatus(Locale.T("Введите сообщение или прикрепите изображение."), true);
-                return;
-            }
-
-            // The cached key is reused only while it is still valid. Otherwise it is reloaded from
-            // the trust store for the stable account and repository, and a null result stops the
-            // send before anything is encrypted.
-            var key = supportKey != null && supportKey.IsValid
-                ? supportKey
-                : new SupportTrustStore(clientFolder).Load(
-                    Account.Stable(settings.SelectedAccounts).Nickname,
-                    GitHubConfig()
-                );
-            if (key == null) {
-                SupportStatus(Locale.T("Не удалось проверить поддержку перед отправкой. Повторите попытку."), true);
-                return;
-            }
-
-            // The box stays disabled for the whole send so the same draft cannot be submitted
-            // twice. The finally block always re-enables it, even on failure or cancellation.
-            if (sendingInput != null) {
-                sendingInput.IsEnabled = false;
-            }
-            SupportStatus(Locale.T("Проверяем поддержку перед отправкой…"), false);
-            try {
-                var encrypted = await new SupportCryptoService().EncryptAsync(
-                    key.PublicKey,
-                    key.Fingerprint,
-                    message,
-                    attachment,
-                    supportCancellation.Token
-                );
-                SupportStatus(Locale.T("Безопасно отправляем…"), false);
-                var state = await new SupportChatService().SendAsync(
-                    GitHubConfig(),
-                    encrypted.Body,
-                    supportCancellation.Token
-                );
-                // The draft and attachment are cleared only after the server accepted the message.
-                // A failed send keeps them for a retry.
-                if (clearDraft) {
-                    supportAttachment = null;
-                    await new SupportChatStore(clientFolder).ClearDraftAsync(
-                        key.Fingerprint,
-                        supportCancellation.Token
-                    );
-                }
-                supportState = state;
-                supportKey = key;
-                // Bumping the generation marks state loaded before this send as stale.
-                // supportMessage is reset so the next plain send reads the input box again.
-                supportGeneration++;
-                supportMessage = null;
-                supportLastLoad = DateTime.UtcNow;
-                if (clearDraft) {
-                    supportInput.Clear();
-                } else {
-                    // After an error report, cards for accounts that are not touchable under the
-                    // current selection and client lose their shown error.
-                    var errorClient = settings.SelectedClient;
-                    foreach (var item in stableCards) {
-                        if (!AccountSelection.IsTouchable(item.Key, settings.SelectedAccounts, errorClient)) {
-                            item.Value.ClearError();
-                        }
-                    }
-                    CloseMenus();
-                }
-                RenderSupportState();
-                supportScroll.ScrollToEnd();
-                supportInput.Focus();
-                // Polling restarts after each successful send so the reply can be picked up.
-                StartSupportPolling();
-            } catch (OperationCanceledException) when (supportCancellation.IsCancellationRequested) {
-            } catch (Exception error) {
-                SupportStatus(SupportError(error), true);
-            } finally {
-                if (sendingInput != null) {
-                    sendingInput.IsEnabled = true;
-                    // Focus goes back only to the main input; other inputs are just re-enabled.
-                    if (sendingInput == supportInput) {
-                        sendingInput.Focus();
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// Maps known server error codes to localized text. A 503 gets its own text. Everything
         /// else gets a neutral message asking the user to check the history before resending, since
@@ -254,8 +140,7 @@ namespace Brinevan {
                 await CheckVersionAsync(false);
                 versionTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
                 versionTimer.Tick += async (sender, arguments) => {
-                    // Timer checks are skipped while publishing is marked unavailable.
-                    if (!availability.PublishingUnavailable) await CheckVersionAsync(false);
+                    await CheckVersionAsync(false);
                 };
                 versionTimer.Start();
             };
@@ -273,6 +158,19 @@ namespace Brinevan {
 
         internal Task RefreshVersionAsync() { return CheckVersionAsync(true); }
 
+        /// <summary>
+        /// A check in flight gets the longer limit instead of its own 30 seconds.
+        /// </summary>
+        private void ExtendVersionCheckTimeout(int milliseconds) { if (versionCancellation != null) versionCancellation.CancelAfter(milliseconds); }
+
+        /// <summary>
+        /// Runs a click handler's work without blocking the click; a failure is shown to the user.
+        /// </summary>
+        private async void Async(Func<Task> action) {
+            try { await action(); }
+            catch (Exception error) { Notice(error.Message); }
+        }
+
         private void ResetVersionStatus() {
             StopVersionCheck();
             StopSelfUpdate();
@@ -280,12 +178,10 @@ namespace Brinevan {
             availability = UpdateAvailability.Unknown;
             versionCheckFailed = false;
         }
-        private void ShowUpdateProgress(UpdateProgress progress) { SetStatus(progress.Title, progress.Detail, progress.Percent, progress.Remaining); }
-        private void CleanupVoiceUiState() { VoiceUiStateCleanup.Run(clientFolder, null); }
+        private void ReportProgress(UpdateProgress progress) { SetStatus(progress.Title, progress.Detail, progress.Percent, progress.Remaining); }
+        private static void MigrateLegacyLauncherData(string clientFolder) { VoiceUiStateCleanup.Run(clientFolder, null); }
         private bool IsSelectedAccount(Account account) { return account.Id == settings.SelectedAccount; }
         private void ShowAutoLoginStatus(string text) { SetStatus(Locale.T("Автоматический вход"), text, 0d, null); }
-        private void CleanupVoiceUiStateBefore() { VoiceUiStateCleanup.Run(clientFolder, null); }
-        private void CleanupVoiceUiStateAfter() { VoiceUiStateCleanup.Run(clientFolder, null); }
 
         private sealed class TelegramFeedData {
             public List<TelegramFeedMessage> messages { get; set; }
@@ -350,7 +246,7 @@ namespace Brinevan {
             string result;
             try {
                 // Reports are sent one after another; the first failure stops the rest.
-                foreach (string report in BuildErrorReports(error, operation)) await SendSupportErrorAsync(report);
+                foreach (string report in BuildErrorReports(error, operation)) await SendSupportTextAsync(report);
                 result = Locale.T("Ошибка отправлена администрации. Ответ появится здесь.");
             } catch (OperationCanceledException) when (supportCancellation.IsCancellationRequested) {
                 return;
@@ -366,123 +262,6 @@ namespace Brinevan {
             if (closed || closeRequested) return;
             if (OpenErrorSupport != null) OpenErrorSupport(result, failed); else ShowSupport(result, failed);
             } finally { reportingError = false; }
-        }
-
-        private sealed partial class PublishDialogState {
-            public Window dialog;
-            public TextBox repository, tag, extensions, directories;
-            public CheckBox delete;
-            public PasswordBox token;
-            public TextBlock publicationMode, status;
-            public Button save, publishChanged, cancel, publish, publishSelected, publishUpdater;
-            public CancellationTokenSource operation;
-            public Func<UpdaterConfig> read;
-            public Action<UpdaterConfig> persist;
-            public Func<string[], bool, Task> publishFiles;
-            public Launcher owner;
-            public UpdaterConfig ReadConfig() {
-                // PreserveIni is always forced on; it cannot be switched off from this dialog.
-                UpdaterConfig u = new UpdaterConfig {
-                    Repository = AlveBex.RepositoryRef.Parse(repository.Text).FullName,
-                    ReleaseTag = tag.Text.Trim(),
-                    ExcludedExtensions = extensions.Text.Trim(),
-                    ExcludedDirectories = directories.Text.Trim(),
-                    PreserveIni = true
-                };
-                u.DeleteMissingFiles = delete.IsChecked == true;
-                // An empty tag is rejected here, before any network call.
-                if (u.ReleaseTag.Length == 0) throw new InvalidDataException(Locale.T("Укажите Release tag."));
-                // Built only so an invalid directory list throws during validation.
-                new DirectoryFilter(u.ExcludedDirectories);
-                return u;
-            }
-            public void SaveClick(object s, RoutedEventArgs e) {
-                try { persist(read()); status.Text = Locale.T("Настройки сохранены."); }
-                catch (Exception error) { status.Text = error.Message; }
-            }
-            public void CancelClick(object s, RoutedEventArgs e) { if (operation != null) operation.Cancel(); }
-            public void DialogClosing(object s, System.ComponentModel.CancelEventArgs e) {
-                // While an operation runs, closing is blocked and turned into a cancel request.
-                // The dialog can be closed once the operation has ended.
-                if (operation != null) { e.Cancel = true; operation.Cancel(); status.Text = Locale.T("Отмена публикации…"); }
-            }
-            public async Task PublishFilesAsync(string[] selectedFiles, bool changedOnly) {
-                string text = selectedFiles != null ? Locale.T("Проверяем выбранные файлы…") :
-                    changedOnly ? Locale.T("Проверяем изменённые файлы…") : Locale.T("Проверяем релиз и файлы…");
-                status.Text = text;
-                // operation is non-null exactly while a publish runs; Cancel and closing rely on
-                // that. The finally block always disposes and clears it.
-                operation = new CancellationTokenSource();
-                try {
-                    UpdaterConfig next = read();
-                    UpdaterConfig publishConfig = next;
-                    var progress = new Progress<string>(message => status.Text = message);
-                    SyncService service = new SyncService(progress);
-                    string accessToken = await acquire(true, next);
-                    // The review callback may be called from the sync service on another thread,
-                    // so the dialogs are shown through the dialog's dispatcher.
-                    Func<int, List<string>, Task<bool>> reviewFiles = async (count, removed) => await dialog.Dispatcher.InvokeAsync(() => {
-                        string summary = Locale.T("Репозиторий: ") + next.Repository + Locale.T("\nИзменено файлов: ") + count +
-                            Locale.T("\nУдалить у игроков: ") + removed.Count;
-                        // When files would be deleted for players, the full list is shown for
-                        // review. Only the explicit publish button approves; closing the window
-                        // means no.
-                        if (removed.Count > 0) {
-                            Window review = owner.Dialog(Locale.T("Файлы для удаления"), 650, out System.Windows.Controls.StackPanel panel);
-                            review.Owner = dialog;
-                            Description(panel, summary);
-                            panel.Children.Add(new TextBox {
-                                Text = string.Join(Environment.NewLine, removed),
-                                IsReadOnly = true,
-                                Height = 220,
-                                VerticalScrollBarVisibility = ScrollBarVisibility.Auto
-                            });
-                            bool approved = false;
-                            var publishButton = new Button {
-                                Content = Locale.T("Опубликовать обновление и удаления"),
-                                Margin = new Thickness(0, 12, 0, 0)
-                            };
-                            panel.Children.Add(publishButton);
-                            publishButton.Click += (sender, arguments) => { approved = true; review.Close(); };
-                            review.ShowDialog();
-                            return approved;
-                        }
-                        return System.Windows.MessageBox.Show(dialog,
-                            summary + Locale.T("\n\nОпубликовать?"), Locale.T("Публикация в GitHub"),
-                            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-                    });
-                    SyncResult result = selectedFiles != null ? await service.SyncSelectedAsync(publishConfig, accessToken, selectedFiles, operation.Token, reviewFiles) :
-                        changedOnly ? await service.SyncChangedAsync(publishConfig, accessToken, operation.Token, reviewFiles) :
-                        await service.SyncAsync(publishConfig, accessToken, operation.Token, reviewFiles);
-                    // The returned config is saved, and its publication is copied onto the config
-                    // that was used for this run.
-                    persist(result.Config); publishConfig.Publication = result.Config.Publication;
-                } finally { operation.Dispose(); operation = null; }
-            }
-            public async void PublishClick(object s, RoutedEventArgs e) {
-                try {
-                    await publishFiles(null, false);
-                    status.Text = Locale.T("Релиз опубликован.");
-                } catch (Exception error) {
-                    status.Text = Locale.T("Ошибка: ") + UpdateErrorMessage(error);
-                }
-            }
-
-            public async void PublishSelectedClick(object s, RoutedEventArgs e) {
-                try {
-                    Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog {
-                        Multiselect = true, CheckFileExists = true, Filter = Locale.T("Файлы клиента") + "|*.*"
-                    };
-                    if (dialog.ShowDialog(this.dialog) != true) return;
-                    await PublishFilesAsync(dialog.FileNames, false);
-                    status.Text = Locale.T("Выбранные файлы опубликованы.");
-                } catch (Exception error) { status.Text = Locale.T("Ошибка: ") + UpdateErrorMessage(error); }
-            }
-
-            public async void PublishChangedClick(object s, RoutedEventArgs e) {
-                try { await PublishFilesAsync(null, true); status.Text = Locale.T("Изменённые файлы опубликованы."); }
-                catch (Exception error) { status.Text = Locale.T("Ошибка: ") + UpdateErrorMessage(error); }
-            }
         }
     }
 }

@@ -1,4 +1,3 @@
-using Brinevan.Controls;
 using AlveBex;
 using System;
 using System.IO;
@@ -57,9 +56,9 @@ namespace Brinevan
         }
         async void PlayClick(object sender, RoutedEventArgs e)
         {
-            await Play();
+            await PlayAsync();
         }
-        async void UpdateClick(object sender, RoutedEventArgs e)
+        async Task CheckAsync()
         {
             if (busy)
             {

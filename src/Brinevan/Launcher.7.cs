@@ -15,7 +15,7 @@ namespace Brinevan
 {
     public sealed partial class Launcher
     {
-        private async Task LaunchGameCore()
+        private async Task PlayAsync()
         {
             // This stops a second launch while an update is busy or a launch is still running.
             // loginCancellation doubles as the "launch in progress" flag.
@@ -45,14 +45,14 @@ namespace Brinevan
                     if (askRenderer || settings.Renderer == "dxvk")
                     {
                         SetStatus(Locale.T("Проверка видеокарты"), Locale.T("Проверяем доступность Vulkan"), 0, null);
-                        var support = await Task.Run(() => VulkanProbe.Detect(system, steamRuntime));
+                        var support = await Task.Run(() => RendererProbe.Check(system, storage.Folder, loginCancellation.Token, null));
                         loginCancellation.Token.ThrowIfCancellationRequested();
                         // The dialog is forced when a remembered "dxvk" choice meets a machine
                         // without Vulkan. Closing the dialog without confirming ends the launch.
                         if ((askRenderer || !support.Vulkan) && !ShowLaunchOptions(support)) { UpdateSettingsStatus(); return; }
                     }
                     loginCancellation.Token.ThrowIfCancellationRequested();
-                    var account = accounts.FirstOrDefault(item => string.Equals(item.Login, Selected(Window, "LoginCombo"), StringComparison.OrdinalIgnoreCase));
+                    var account = accounts.FirstOrDefault(IsSelectedAccount);
                     // The client is verified only before auto-login. A launch without a saved
                     // account skips the check.
                     if (account != null) AutoLogin.VerifyClient(exe);
@@ -84,7 +84,7 @@ namespace Brinevan
             finally { loginCancellation.Dispose(); loginCancellation = null; SetLaunchBusy(false); if (closeRequested) Window.Close(); }
         }
 
-        private async Task CheckSelfUpdateAsync()
+        internal async Task RefreshSelfUpdateAsync()
         {
             if (CheckSelfUpdate == null || !IsGitHubSource || selfChecking || selfInstalling || !CanInstallSelfUpdate) return;
             // A found but uninstalled update skips the throttle, so the install is retried on the
@@ -181,7 +181,7 @@ namespace Brinevan
         /// </summary>
         private async void RefreshSelfUpdate() { await RefreshSelfUpdateAsync(); }
 
-        private async Task RefreshTelegramFeedAsync()
+        private async Task RefreshTelegramFeedOnUiAsync()
         {
             // telegramFeedPolling stops overlapping polls when a timer tick arrives while a
             // download is still running.
@@ -208,22 +208,5 @@ namespace Brinevan
         }
         private async void RefreshTelegramFeed() { await RefreshTelegramFeedAsync(); }
         private async void CleanupSocialClientAsync() { telegramFeedTimer.Start(); await RefreshTelegramFeedAsync(); }
-        private static async Task<List<int>> DownloadTelegramFeedAsync(CancellationToken token)
-        {
-            using (var request = new HttpRequestMessage(HttpMethod.Get, TelegramFeedUri))
-            {
-                // no-cache and no-store ask caches between here and the server not to return an
-                // old copy of the feed.
-                request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
-                // ConfigureAwait(false) lets parsing run off the UI thread, so ParseTelegramFeed
-                // must not touch UI elements.
-                using (var response = await TelegramFeedClient.SendAsync(request, token).ConfigureAwait(false))
-                {
-                    response.EnsureSuccessStatusCode();
-                    var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return ParseTelegramFeed(content);
-                }
-            }
-        }
     }
 }

@@ -33,15 +33,15 @@ namespace Brinevan
 {
     public sealed partial class Launcher
     {
-        private async Task<List<int>> FetchTelegramPostIdsAsync(CancellationToken token)
+        private static async Task<List<int>> ReadTelegramFeedAsync(CancellationToken token)
         {
             using (HttpClient http = new HttpClient())
             {
                 http.Timeout = TimeSpan.FromSeconds(8);
                 using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://game-portal.example/api/telegram-feed"))
                 {
-                    // No-cache asks intermediaries for a fresh feed on every request.
-                    request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
+                    // No-cache and no-store ask intermediaries for a fresh feed on every request.
+                    request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
                     using (HttpResponseMessage response = await http.SendAsync(request, token).ConfigureAwait(false))
                     {
                         response.EnsureSuccessStatusCode();
@@ -113,7 +113,7 @@ namespace Brinevan
             await PollSupportAsync();
         }
 
-        private async Task PollSupportAsync()
+        internal async Task PollSupportAsync()
         {
             // Re-entrancy guard: the timer, tab handler and send path can all call this; only one
             // read runs at a time and overlapping calls return immediately.
@@ -229,7 +229,7 @@ namespace Brinevan
         /// Entry point for the composer; ignored while a send is already running so one Enter press
         /// cannot post twice.
         /// </summary>
-        private async Task SendSupportAsync()
+        internal async Task SendSupportAsync()
         {
             if (supportSending || supportInput == null)
             {
@@ -275,64 +275,6 @@ namespace Brinevan
             InitializeSupportChat();
             SaveSupportComposer();
             await SendSupportMessageAsync(message, null, null, false);
-        }
-
-        private async Task SendSupportMessageAsync(string message, SupportChatAttachment attachment, TextBox sendingInput, bool clearDraft)
-        {
-            InitializeSupportChat();
-            if (!EnsureAuthenticatedWorldAccess())
-            {
-                SupportStatus(Locale.T("Войдите в аккаунт Brinevan, чтобы отправить сообщение в Support."), true);
-                return;
-            }
-            // The draft is saved before sending so it survives a failed send.
-            SaveSupportComposer();
-            supportSending = true;
-            try
-            {
-                SupportChatSendResult result = await supportClient.SendAsync(new SupportChatSendRequest
-                {
-                    ClientId = supportState.SessionId,
-                    DeliveryId = Guid.NewGuid().ToString(),
-                    Message = message,
-                    Attachment = attachment,
-                    TicketId = supportState.TicketId
-                }, supportCancellation.Token);
-                // The saved draft is dropped only when the input box still belongs to this chat
-                // state.
-                if (sendingInput != null && ReferenceEquals(sendingInput.DataContext, supportState))
-                {
-                    supportState.Draft = null;
-                }
-                if (clearDraft && ReferenceEquals(sendingInput, supportInput))
-                {
-                    sendingInput.Clear();
-                }
-                CloseSupportImagePreview();
-                SupportChatHistory history = result.History;
-                if (history != null)
-                {
-                    // Messages in the history returned by the send are all treated as seen, so the
-                    // user's own message does not trigger an unread notification.
-                    List<SupportChatMessage> known = supportCursor.Observe(history);
-                    supportCursor.Acknowledge(known.Select(m => m.Id));
-                    supportStorage.Save(supportState);
-                    RenderSupportHistory(history);
-                }
-                else
-                {
-                    supportStorage.Save(supportState);
-                }
-                // A follow-up poll picks up anything the send response did not include; it also
-                // runs when no history came back.
-                await PollSupportAsync();
-            }
-            finally
-            {
-                // Reset in finally so an exception does not block later sends or leave polling
-                // status suppressed.
-                supportSending = false;
-            }
         }
     }
 }

@@ -14,29 +14,14 @@ namespace Brinevan
 		/// <summary>
 		/// async void: exceptions from Update surface on the dispatcher, not to the caller.
 		/// </summary>
-		async void HandleClosing()
+		async void CheckFiles(object sender, RoutedEventArgs e) { await AssistClientMergeAsync(); }
+		async Task AssistClientMergeAsync()
 		{
 			CloseUpdateActions();
 			await Update(true);
 		}
 
-		async void RefreshVersionWhenReady()
-		{
-			await Task.Run(() => WaitForVersionCheckSlot());
-			await RefreshVersionAsync();
-		}
-
-		async void StartVersionChecksDuringUpdate()
-		{
-			versionTimer = new DispatcherTimer();
-			versionTimer.Interval = TimeSpan.FromMinutes(5);
-			versionTimer.Tick += OnVersionCheckTimerTick;
-			versionTimer.Start();
-			await Task.Run(() => ActiveVersionChecks());
-			await RefreshVersionAsync();
-		}
-
-		async Task RefreshVersionAsync()
+		async Task CheckVersionAsync(bool manual = true)
 		{
 			if (closed || busy || loginCancellation != null || selfInstalling || checkingVersion || !IsGitHubSource)
 				return;
@@ -84,7 +69,7 @@ namespace Brinevan
 			}
 		}
 
-		async Task SendSupportMessage(string message, SupportChatAttachment attachment,
+		async Task SendSupportMessageAsync(string message, SupportChatAttachment attachment,
 			TextBox sendingInput, bool clearDraft)
 		{
 			// The gate lets only one send run at a time; waiting ends early if support is

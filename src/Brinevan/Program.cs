@@ -113,7 +113,7 @@ namespace Brinevan {
         }}
         void StartSelfUpdateMonitoring() {
             CheckSelfUpdate = token => new SelfUpdateService(null).PrepareAsync(GitHubConfig(), clientFolder, token);
-            Window.Loaded += async (s, e) => await RefreshSelfUpdateAsync();
+            Window.Loaded += (s, e) => CleanupSelfUpdateAsync();
             Window.Closing += (s, e) => StopSelfUpdate();
             // Closing already stops the self-update; Closed does it again and also stops the
             // timer, covering a close where Closing did not run to completion.
@@ -186,15 +186,16 @@ namespace Brinevan {
         }
         void ConfigureSupportChat(bool monitor){
             SupportNotification=NotifySupportReply;
+            BrinevanSupportBackend.SendReport=SendSupportTextAsync;
             supportTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(5)};
-            supportTimer.Tick+=async(s,e)=>await RefreshSupportChatAsync();
+            supportTimer.Tick+=async(s,e)=>await PollSupportAsync();
             supportDraftTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(750)};
             // The timer stops itself on each tick, so the draft is saved once, 750 ms after it was
             // last started, not every 750 ms.
             supportDraftTimer.Tick+=(s,e)=>{supportDraftTimer.Stop();SaveSupportComposer();};
             // Without monitoring the chat is still initialised but never polled; with monitoring
             // nothing starts if the window already closed.
-            Window.Loaded+=async(s,e)=>{if(!monitor){InitializeSupportChat();return;}if(!closed){InitializeSupportChat();supportTimer.Start();await RefreshSupportChatAsync();}};
+            Window.Loaded+=async(s,e)=>{if(!monitor){InitializeSupportChat();return;}if(!closed){InitializeSupportChat();supportTimer.Start();await PollSupportAsync();}};
             Window.Closed+=(s,e)=>{
                 supportClosed=true;supportTimer.Stop();supportDraftTimer.Stop();supportCancellation.Cancel();CancelSupportImages();
                 // The tray icon is read before disposing the tray so the icon itself can be

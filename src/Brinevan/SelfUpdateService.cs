@@ -17,7 +17,7 @@ namespace Brinevan
   }
   internal static string WorkPath(string root,string relative)
   {
-   return Updater.SafePath(root,".brinevan-updater/self-update/"+relative);
+   return Updater.SafePath(root,AppPaths.WorkDirectoryName+"/self-update/"+relative);
   }
   internal static Version AssetVersion(GitHubAsset asset)
   {

@@ -196,6 +196,9 @@ class Fixture {
 }".Replace("VERSION", version).Replace("FAIL", fail ? "return 9;" : ""));
             // The framework's own csc.exe is used, so the build needs nothing beyond the runtime.
             string compiler = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "csc.exe");
+            // Only a Windows runtime folder holds csc.exe; Mono's holds mcs.exe, which takes the same options.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                compiler = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "mcs.exe");
             using (var process = Process.Start(new ProcessStartInfo(compiler, "/nologo /target:winexe /platform:x64 /reference:System.Web.Extensions.dll /out:\"" + executable + "\" \"" + source + "\"") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, RedirectStandardOutput = true }))
             {
                 // Output is read completely before WaitForExit, so a full redirect pipe cannot
@@ -238,6 +241,9 @@ class Fixture {
             {
                 Wait(() => File.Exists(exit + ".started"), "fixture parent startup");
                 string plan = SelfUpdateInstall.Prepare(prepared, installed, original);
+                // Only on Windows does the helper recognise its parent (elsewhere Process.MainModule
+                // names the runtime, not the program): the hand-off below runs only there.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) { File.WriteAllText(exit, "exit"); return; }
                 using (Process helper = SelfUpdateInstall.Start(Path.Combine(prepared.Directory, "host.exe"), "--apply-self-update", plan))
                 {
                     Wait(() => File.Exists(Path.Combine(prepared.Directory, "ready")) || helper.HasExited, "helper readiness");

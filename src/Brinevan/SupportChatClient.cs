@@ -28,6 +28,8 @@ namespace Brinevan
         private readonly bool ownsHttp;
         internal TimeSpan ImageReadTimeout = TimeSpan.FromSeconds(15);
 
+        public SupportChatClient() : this(new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }), Website, true) {}
+
         public SupportChatClient(HttpClient http, Uri baseUri) : this(http, baseUri, false) {}
 
         private SupportChatClient(HttpClient http, Uri baseUri, bool ownsHttp)

@@ -20,6 +20,73 @@ namespace Brinevan
     public static class UiTests
     {
         /// <summary>
+        /// Every mode checks the main window and the support chat layout. The plain run adds the
+        /// support races, the server status and the update flow; appearance renders the windows at
+        /// two sizes; admin opens and renders the admin panel. The report is written only when
+        /// every check passes.
+        /// </summary>
+        internal static void Run(string output, bool admin, bool appearance)
+        {
+            string root = Path.GetDirectoryName(Path.GetFullPath(output));
+            string folder = Path.Combine(root, "ui-fixtures-" + Guid.NewGuid().ToString("N"));
+            string client = Path.Combine(folder, "ui-client");
+            Directory.CreateDirectory(client);
+            string label = admin ? "ADMIN UI" : appearance ? "APPEARANCE" : "UI";
+            var results = new List<string>();
+            Action<bool, string> assert = delegate(bool ok, string name) { if (!ok) throw new Exception(label + " FAIL: " + name); results.Add("PASS: " + name); };
+            var launcher = new Launcher(new Storage(Path.Combine(folder, "ui-profile")), true, client, false, true);
+            var window = launcher.Window;
+            var fixture = new SupportChatTests.Fixture();
+            launcher.CreateSupportClient = () => fixture.Client;
+            launcher.SupportNotification = delegate { };
+            window.WindowStartupLocation = WindowStartupLocation.Manual;
+            window.Left = -12000; window.Top = -12000; window.ShowActivated = false;
+            try {
+                window.Show();
+                CheckMainLayout(window, assert);
+                if (appearance) {
+                    launcher.Render(Path.Combine(root, "main-preview.png"));
+                    window.Width = window.MinWidth; window.Height = window.MinHeight;
+                    CheckMainLayout(window, assert);
+                    launcher.Render(Path.Combine(root, "main-compact-preview.png"));
+                }
+                // The dialogs are modal, so each check runs inside their modal loop and closes
+                // them; a failure is kept and rethrown once the click has returned.
+                Exception callbackError = null;
+                window.Dispatcher.BeginInvoke(new Action(delegate {
+                    Window dialog = window.OwnedWindows.Cast<Window>().Single();
+                    try {
+                        CheckSupportLayout(dialog, assert);
+                        if (appearance) RenderDialog(dialog, Path.Combine(root, "support-preview.png"));
+                    } catch (Exception e) { callbackError = e; }
+                    dialog.Close();
+                }), DispatcherPriority.ApplicationIdle);
+                ((Button)window.FindName("SupportButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                if (callbackError != null) throw callbackError;
+                if (admin) {
+                    window.Dispatcher.BeginInvoke(new Action(delegate {
+                        Window dialog = window.OwnedWindows.Cast<Window>().Single();
+                        try {
+                            assert(Descendants(dialog).OfType<Button>().Any(button => button.Name == "PublishChangedFiles"), "admin panel opens with its publish actions");
+                            RenderDialog(dialog, Path.Combine(root, "admin-preview.png"));
+                        } catch (Exception e) { callbackError = e; }
+                        dialog.Close();
+                    }), DispatcherPriority.ApplicationIdle);
+                    launcher.OpenAdmin();
+                    if (callbackError != null) throw callbackError;
+                }
+            } finally { window.Close(); fixture.Http.Dispose(); }
+            if (!admin && !appearance) {
+                string manifestPath = Path.Combine(folder, "manifest.json");
+                SupportImageRace(folder, client, manifestPath, assert);
+                SupportHistoryRace(folder, client, manifestPath, assert);
+                LauncherContentTests.Run(folder, assert);
+                UpdateUiTests.Run(folder, output, assert);
+            }
+            File.WriteAllLines(output, results.Concat(new[] { "ALL " + results.Count + " " + label + " CHECKS PASSED", "Fixtures: " + folder }));
+        }
+
+        /// <summary>
         /// Walks the logical tree depth first and skips children that are not DependencyObjects,
         /// such as plain strings used as content.
         /// </summary>

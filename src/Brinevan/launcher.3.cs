@@ -213,7 +213,7 @@ namespace Brinevan
             supportWindow.PreviewKeyDown += (s, e) =>
             { if (e.Key == Key.Escape) supportWindow.Close(); };
             supportWindow.Activated += (s, e) => { if (supportFingerprint != null) MarkSupportRead(); };
-            supportWindow.Loaded += async (s, e) => await RefreshSupportAsync();
+            supportWindow.Loaded += async (s, e) => await PollSupportAsync();
             // Order matters: image loads and the debounce timer stop and the composer is saved
             // before the fields are nulled, since the save reads them.
             supportWindow.Closed += (s, e) =>
@@ -222,14 +222,6 @@ namespace Brinevan
             if (status != null) SupportStatus(status, statusError);
             // ShowDialog blocks here until the window closes.
             supportWindow.ShowDialog();
-        }
-
-        internal async Task PollSupportAsync()
-        {
-            // Background polls skip the active window, where the Activated handler already marks
-            // replies read, and never overlap a send in flight.
-            if (supportWindow == null || supportWindow.IsActive || supportSending) return;
-            await RefreshSupportAsync(false);
         }
 
         private void MarkSupportRead()
@@ -357,42 +349,6 @@ namespace Brinevan
                 bitmap.StreamSource = stream;
                 bitmap.EndInit();
                 bitmap.Freeze(); return bitmap;
-            }
-        }
-
-        /// <summary>
-        /// Fire-and-forget image loader for one history message. Cancellation and other tolerated
-        /// failures return quietly; it never throws back to the render loop.
-        /// </summary>
-        private async void LoadSupportImageAsync(string url, Image preview, TextBlock fallback, StackPanel messages,
-            CancellationToken token, bool atEnd)
-        {
-            Uri uri;
-            if (!supportClient.TryImageUri(url, out uri)) { fallback.Text = Locale.T("Ссылка на изображение недоступна."); return; }
-            for (var attempt = 0; attempt < 4; attempt++)
-            {
-                try
-                {
-                    var image = await Task.Run(async () => {
-                        token.ThrowIfCancellationRequested(); var data = await supportClient.DownloadImageAsync(uri); token.ThrowIfCancellationRequested();
-                        return DecodeSupportImage(data, 400); }, token);
-                    // The download and decode run on a pool thread, so the frozen bitmap is handed
-                    // to the preview's own dispatcher when this continuation did not resume there.
-                    if (!ReferenceEquals(preview.Dispatcher, Dispatcher.CurrentDispatcher))
-                        await preview.Dispatcher.InvokeAsync(() => preview.Source = image, DispatcherPriority.Background, token);
-                    else preview.Source = image;
-                    // Cancellation after the source is set means a newer render replaced this
-                    // panel; the stale panel is left as is rather than touched.
-                    if (token.IsCancellationRequested) return;
-                    (fallback.Parent as Panel).Children.Remove(fallback); preview.Visibility = Visibility.Visible;
-                    if (atEnd) messages.Dispatcher.BeginInvoke((Action)(() => supportScroll.ScrollToEnd()));
-                    return;
-                }
-                catch (OperationCanceledException) { return; }
-                catch (WebException) { if (attempt == 3) { if (!token.IsCancellationRequested) fallback.Text = Locale.T("Не удалось загрузить изображение."); return; } }
-                // Backoff grows linearly: 300, 600 and 900 ms between the four attempts, about 1.8
-                // s of waiting in all.
-                await Task.Delay(300 * (attempt + 1));
             }
         }
 

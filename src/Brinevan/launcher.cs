@@ -428,6 +428,21 @@ namespace Brinevan {
             else OpenSupportAfterError(error.Message, sendNow);
         }
 
+        /// <summary>
+        /// Opens the support chat with the error as its status, shown as an error while no report
+        /// was sent.
+        /// </summary>
+        private void OpenSupportAfterError(string message, bool sent) {
+            ShowSupport(message, !sent);
+        }
+
+        /// <summary>
+        /// Upper-cases the message box text with the casing rules of the selected language.
+        /// </summary>
+        private static string MakeWindowsUpperCaseByLanguage(string text) {
+            return CultureInfo.GetCultureInfo(Locale.Language).TextInfo.ToUpper(text);
+        }
+
         private bool IsGitHubSource {
             get {
                 Uri uri;
@@ -437,7 +452,7 @@ namespace Brinevan {
         }
 
         private string GitHubSource() {
-            return "https://github.com/example-owner/upd/releases/tag/client-latest";
+            return AlveBex.EmbeddedUpdateSource.Url;
         }
 
         private AlveBex.UpdaterConfig GitHubConfig() {
@@ -491,6 +506,7 @@ namespace Brinevan {
             Func<AlveBex.UpdaterConfig> read = () => new AlveBex.UpdaterConfig {
                 Repository = repository.Text.Trim(), ReleaseTag = tag.Text.Trim(),
                 Token = token.Password.Trim(), ExcludedExtensions = extensions.Text,
+                DeleteMissingFiles = delete.IsChecked == true,
                 ExcludedDirectories = directories.Text
             };
             Action<AlveBex.UpdaterConfig> persist = next => {
@@ -526,11 +542,56 @@ namespace Brinevan {
             dialog.Closing += (s, e) => { if (operation != null) e.Cancel = true; };
             Func<string[], bool, Task> publishFiles = async (selected, full) => {
                 ExtendVersionCheckTimeout(60000);
+                publicationMode.Text = Locale.T(selected != null
+                    ? "Режим: выбранные файлы"
+                    : !full
+                        ? "Режим: быстрое обновление по размеру и дате"
+                        : "Режим: полная проверка SHA-256");
                 AlveBex.UpdaterConfig next = read();
-                GitHubUpdatePublisher publisher = new GitHubUpdatePublisher(next.Repository, next.ReleaseTag, next.Token, clientFolder, next.ExcludedExtensions, next.ExcludedDirectories);
+                if (String.IsNullOrWhiteSpace(token.Password)) { throw new InvalidDataException(Locale.T("Введите GitHub token для публикации.")); }
+                // This must pass before persist and before the controls are disabled. If the game
+                // is running, the method throws, and nothing has been saved or locked yet.
+                Updater.EnsureGameClosed(clientFolder);
+                // The review callback may be called from the sync service on another thread,
+                // so the dialogs are shown through the dialog's dispatcher.
+                Func<int, List<string>, Task<bool>> reviewFiles = async (count, removed) => await dialog.Dispatcher.InvokeAsync(() => {
+                    string summary = Locale.T("Репозиторий: ") + next.Repository + Locale.T("\nИзменено файлов: ") + count +
+                        Locale.T("\nУдалить у игроков: ") + removed.Count;
+                    // When files would be deleted for players, the full list is shown for
+                    // review. Only the explicit publish button approves; closing the window
+                    // means no.
+                    if (removed.Count > 0) {
+                        Window review = Dialog(Locale.T("Файлы для удаления"), 650, out System.Windows.Controls.StackPanel panel);
+                        review.Owner = dialog;
+                        Description(panel, summary);
+                        panel.Children.Add(new TextBox {
+                            Text = string.Join(Environment.NewLine, removed),
+                            IsReadOnly = true,
+                            Height = 220,
+                            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+                        });
+                        bool approved = false;
+                        var publishButton = new Button {
+                            Content = Locale.T("Опубликовать обновление и удаления"),
+                            Margin = new Thickness(0, 12, 0, 0)
+                        };
+                        panel.Children.Add(publishButton);
+                        publishButton.Click += (sender, arguments) => { approved = true; review.Close(); };
+                        review.ShowDialog();
+                        return approved;
+                    }
+                    return System.Windows.MessageBox.Show(dialog,
+                        summary + Locale.T("\n\nОпубликовать?"), Locale.T("Публикация в GitHub"),
+                        MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+                });
+                GitHubUpdatePublisher publisher = new GitHubUpdatePublisher(next.Repository, next.ReleaseTag, next.Token, clientFolder, next.ExcludedExtensions, next.ExcludedDirectories, next.DeleteMissingFiles);
                 operation = new SelectionUpdateOperation(clientFolder,
                     (catalog, cancellation, reportStatus) => publisher.PrepareAsync(catalog, full, true, cancellation, reportStatus),
-                    (changes, cancellation, reportStatus) => publisher.PublishPreparedAsync(changes, cancellation, reportStatus));
+                    async (changes, cancellation, reportStatus) => {
+                        // Declining the review cancels the operation, so the run stops before any upload.
+                        if (!await reviewFiles(changes.Changed, changes.Deleted)) operation.Cancel();
+                        return await publisher.PublishPreparedAsync(changes, cancellation, reportStatus);
+                    });
                 save.IsEnabled = publishChanged.IsEnabled = publish.IsEnabled = publishSelected.IsEnabled = publishUpdater.IsEnabled = false; cancel.Visibility = Visibility.Visible; cancel.IsEnabled = true;
                 try {
                     PublishResult result = await operation.PublishAsync(selected, new Progress<string>(message => status.Text = Locale.T(message)));
@@ -561,9 +622,27 @@ namespace Brinevan {
                 return publishFiles(relative.ToArray(), true);
             }));
             publishUpdater.Click += (s, e) => Async(new Func<Task>(async delegate() {
+                publicationMode.Text = Locale.T("Режим: публикация апдейтера");
+                if (String.IsNullOrWhiteSpace(token.Password)) { throw new InvalidDataException(Locale.T("Введите GitHub token для публикации.")); }
                 try {
                     ExtendVersionCheckTimeout(60000);
                     AlveBex.UpdaterConfig next = read();
+                    String executable = SelfUpdateInstall.Executable;
+                    // The version, size and SHA-256 are read from the running updater executable. That
+                    // same file path is what gets uploaded, so the confirmation shows exactly what
+                    // players will receive.
+                    UpdaterRelease release = UpdaterRelease.FromFile(executable);
+                    String message = Locale.T("Версия апдейтера: ") + release.Version
+                        + "\n" + next.Repository + " / " + next.ReleaseTag + "\n"
+                        + (release.Size / 1048576D).ToString("0.0") + " MB\nSHA-256: " + release.Sha256;
+                    if (MessageBox.Show(dialog,
+                            message + Locale.T("\n\nИгроки получат эту версию автоматически. Опубликовать?"),
+                            Locale.T("Публикация апдейтера"),
+                            MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                    {
+                        // Declining publishes nothing; the finally block still restores the buttons.
+                        return;
+                    }
                     GitHubUpdatePublisher publisher = new GitHubUpdatePublisher(
                         next.Repository, next.ReleaseTag, next.Token, AppDomain.CurrentDomain.BaseDirectory,
                         next.ExcludedExtensions, next.ExcludedDirectories);
@@ -575,7 +654,7 @@ namespace Brinevan {
                 } catch (Exception error) {
                     await ShowUpdaterErrorAsync(error, Locale.T("Публикация апдейтера"));
                     status.Text = error.Message;
-                } finally { SetBusy(busy); }
+                } finally { save.IsEnabled = publishChanged.IsEnabled = publish.IsEnabled = publishSelected.IsEnabled = publishUpdater.IsEnabled = true; SetBusy(busy); }
             }));
             dialog.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             // The token is wiped after the modal dialog closes, so it stays only in memory and
@@ -613,51 +692,6 @@ namespace Brinevan {
             // the UI and state on the UI thread. Unwrap returns the inner task instead of the
             // dispatcher operation.
             return Window.Dispatcher.InvokeAsync(new Func<Task>(RefreshServerContentOnUiAsync)).Task.Unwrap();
-        }
-
-        private async Task RefreshServerContentOnUiAsync() {
-            // A refresh already in flight wins, and overlapping ticks are dropped.
-            if (checkingServerContent) return;
-            CancellationTokenSource previous = serverContentCancellation;
-            if (previous != null) { previous.Cancel(); previous.Dispose(); }
-            CancellationTokenSource cancellation = serverContentCancellation = new CancellationTokenSource();
-            checkingServerContent = true;
-            var serverOnline = Find<TextBlock>("ServerOnline");
-            serverOnline.Text = "…";
-            serverOnline.ToolTip = null;
-            try {
-                int online = await ReadServerOnlineAsync(cancellation.Token);
-                // A result is applied only if this request is still the current one and the window
-                // is open. Anything stale is dropped.
-                if (cancellation.IsCancellationRequested || closed || !ReferenceEquals(serverContentCancellation, cancellation)) return;
-                serverContentState = ServerContentState.Current;
-                serverOnline.Text = online.ToString(CultureInfo.InvariantCulture);
-                serverOnline.ToolTip = Locale.T("Сейчас на сервере: ") + online;
-                ApplyServerContentLanguage();
-            } catch (OperationCanceledException) {
-            } catch (InvalidDataException) {
-                if (cancellation.IsCancellationRequested || !ReferenceEquals(serverContentCancellation, cancellation)) return;
-                serverContentState = ServerContentState.Unavailable;
-                serverOnline.Text = "—";
-                serverOnline.ToolTip = Locale.T("Не удалось получить данные");
-                ApplyServerContentLanguage();
-            } catch (HttpRequestException) {
-                if (cancellation.IsCancellationRequested || !ReferenceEquals(serverContentCancellation, cancellation)) return;
-                serverContentState = ServerContentState.Unavailable;
-                serverOnline.Text = "—";
-                serverOnline.ToolTip = Locale.T("Не удалось получить данные");
-                ApplyServerContentLanguage();
-            } catch (IOException) {
-                if (cancellation.IsCancellationRequested || !ReferenceEquals(serverContentCancellation, cancellation)) return;
-                serverContentState = ServerContentState.Unavailable;
-                serverOnline.Text = "—";
-                serverOnline.ToolTip = Locale.T("Не удалось получить данные");
-                ApplyServerContentLanguage();
-            } finally {
-                // Only the current request clears the busy flag, so a superseded request cannot
-                // mark a newer one as finished.
-                if (ReferenceEquals(serverContentCancellation, cancellation)) checkingServerContent = false;
-            }
         }
 
         private static async Task<int> ReadServerOnlineAsync(CancellationToken token) {
