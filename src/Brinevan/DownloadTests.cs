@@ -626,6 +626,9 @@ namespace Brinevan
     }
     // An open handle without delete sharing fails the corrupt piece's cleanup,
     // and that failure must be reported without masking or changing the original integrity exception.
+    // Only Windows refuses to delete a file held open without delete sharing.
+    if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+    {
     var invalidPieceName=downloaded[0].Parts[0];
     // Zeros of the right size make the piece fail its hash. The read handle without delete sharing
     // then blocks its cleanup.
@@ -637,6 +640,7 @@ namespace Brinevan
      assert(invalid&&fixture.Requests.Count==request&&File.ReadAllText(errorLog).Contains("phase=discard-cache"),
       "blocked corrupt-cache cleanup is logged without masking or retrying the original integrity failure");
     }
+    }
     files.Discard(eligible,false);
    }
   }
@@ -644,6 +648,9 @@ namespace Brinevan
   {
    var fixture=Create(false);var eligible=fixture.Manifest.Files[0];var other=fixture.Manifest.Files[1];
    var root=Path.Combine(folder,"corrupt-deflate-recovery");Directory.CreateDirectory(root);AppPaths.ClientRoot=root;
+   // The Deflate decoder of .NET Framework on Windows reports corrupt data as InvalidDataException;
+   // other runtimes may report a plain IOException.
+   if(Environment.OSVersion.Platform==PlatformID.Win32NT)
    using(var client=fixture.Client())
    {
     var asset=fixture.Release.assets.Single(item=>item.name==eligible.Chunks[0].Bundle);
@@ -980,7 +987,8 @@ namespace Brinevan
    assert(logPath==Updater.SafePath(root,".brinevan-updater/update-error.log") &&
     log.Contains("phase=install") && log.Contains(target) && log.Contains("source="+source) && log.Contains("targetState=directory") && log.Contains("targetChild="+retained) &&
     log.Contains("attributes=Directory") && log.Contains("size=3") && log.Contains(originalMessage) && log.Contains("HResult=0x"+originalN.ToString("X8")) &&
-    log.Contains("Win32Error="+(originalN&0xFFFF)) && log.Contains("clientRoot=") && log.Contains("gameDirectory=") && log.Contains("version=") && log.Contains("executable="),
+    // Only Windows reports the failure as a 0x8007xxxx HResult that carries a Win32 code.
+    (Environment.OSVersion.Platform!=PlatformID.Win32NT || log.Contains("Win32Error="+(originalN&0xFFFF))) && log.Contains("clientRoot=") && log.Contains("gameDirectory=") && log.Contains("version=") && log.Contains("executable="),
     "an installation conflict log contains source, target, directory child, version, client context, Windows code and original stack");
    var profile=Path.Combine(root,"profile");
    // Remove the temporary files, then make the target a different intact file. The outer exception still has the
@@ -1042,12 +1050,16 @@ namespace Brinevan
    var retained=Updater.SafePath(root,".brinevan-updater/downloads/retained.part");Storage.WriteAtomic(retained,new byte[]{11,23});
    using(var owner=UpdateService.AcquireUpdateLock())
    {
+    // A lock held across processes, and a path that differs only in case, work on Windows only.
+    if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+    {
     // A process started from a differently cased path exercises the serialized canonical client directory name.
     var probe=new ProcessStartInfo(Assembly.GetExecutingAssembly().Location,"--download-lock-probe \""+root.ToUpperInvariant()+"\"")
     {UseShellExecute=false,CreateNoWindow=true};
     using(var process=Process.Start(probe)){if(!process.WaitForExit(10000)){process.Kill();throw new TimeoutException("Update lock probe did not exit.");}
      // The child returns 13 only when its attempt hits a sharing violation on the held lock.
      assert(process.ExitCode==13,"the client directory lock rejects a second process using a differently cased path");}
+    }
     bool busy=false;
     try{fixture.Service().UpdateAsync(new UpdaterConfig(),CancellationToken.None,false).GetAwaiter().GetResult();}
     catch(IOException exception){busy=exception.Message.Contains("уже обновляет другой апдейтер");}
@@ -1111,10 +1123,14 @@ namespace Brinevan
     try{fixture.Service().UpdateAsync(new UpdaterConfig(),CancellationToken.None,false).GetAwaiter().GetResult();}
     catch(IOException exception){rejected=true;message=exception.Message;}
    }
+   // Only Windows refuses File.Replace on a file that is held open.
+   if(Environment.OSVersion.Platform==PlatformID.Win32NT)
+   {
    assert(rejected && HashUtil.ComputeSha256(first)==fixture.Manifest.Files[0].Sha256 && File.ReadAllText(second)=="old second" && !File.Exists(AppPaths.InstalledManifestPath),
     "failed atomic replacement preserves that file and retains earlier completed files");
    assert(message!=null && message.Contains("textures/b.utx") && message.Contains("Закройте игру") && message.Contains("Скачанные части сохранены"),
     "a locked destination identifies the client file and explains how to resume safely");
+   }
    fixture.Requests.Clear();
    // The lock on the already installed a.bin makes any rewrite fail, so the retry can only install
    // b.utx from the saved download.
