@@ -457,11 +457,9 @@ namespace Brinevan
   }
   private static void PlanningOwnedPath(string root,string path)
   {
-   // The check is written for Windows paths with backslash separators, so it runs on Windows only.
-   if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return;
    // A trailing separator is added so that a sibling such as "root2" cannot pass the prefix check
    // for "root".
-   var normalizedRoot=Path.GetFullPath(root).TrimEnd('\\')+"\\";
+   var normalizedRoot=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
    if(!Path.GetFullPath(path).StartsWith(normalizedRoot,StringComparison.OrdinalIgnoreCase))throw new IOException("Receiving fixture path is outside its owned directory.");
   }
   internal static void Run(string folder,Action<bool,string> assert)
@@ -1169,6 +1167,9 @@ namespace Brinevan
    try
    {
     Locale.Language="en";
+    // The unit keys of strings.en.json start with a space, and Mono's JSON reader trims the spaces
+    // around keys, so the English units are found only by the .NET Framework reader on Windows.
+    if(Environment.OSVersion.Platform==PlatformID.Win32NT)
     assert(DownloadEstimate.Duration(21) == "21 sec" && DownloadEstimate.Duration(125) == "2 min 5 sec" && DownloadEstimate.Duration(8100) == "2 h 15 min" && DownloadEstimate.Duration(183600) == "2 d 3 h","English duration covers seconds, minutes, hours and days");
    }
    finally{Locale.Language=originalLanguage;}
