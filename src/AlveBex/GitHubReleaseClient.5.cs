@@ -233,7 +233,7 @@ namespace AlveBex
                 }
                 // Rejects early when the declared size is over 4 MiB; the loop below still
                 // enforces the limit because the header can be absent or wrong.
-                if (response.Content.Headers.ContentLength > 4 * 1024 * 1024)
+                if (response.Content.Headers.ContentLength > MaximumIndexBytes)
                 {
                     throw InvalidIndex();
                 }
@@ -248,7 +248,7 @@ namespace AlveBex
                     {
                         // Checked before writing, so the buffer never grows past 4 MiB (4,194,304
                         // bytes) even when one chunk would cross it.
-                        if (buffer.Length + read > 4 * 1024 * 1024)
+                        if (buffer.Length + read > MaximumIndexBytes)
                         {
                             throw InvalidIndex();
                         }

@@ -230,11 +230,11 @@ namespace AlveBex
             catch (Exception error)
             {
                 UpdateService.LogUpdateFailure(phase, directory, error);
-                // Windows 145 (folder not empty), 32 and 33 (sharing and lock violations) mean a
-                // handle still holds something inside; the next update finishes the cleanup.
-                // Anything else, such as 5 or 112, stops the update.
-                var code = error.HResult & 0xFFFF;
-                if (!bestEffort || !(error is IOException) || (code != 145 && code != 32 && code != 33))
+                // Windows 145 (folder not empty) and the sharing and lock violations mean a handle
+                // still holds something inside; the next update finishes the cleanup. Anything
+                // else, such as 5 or 112, stops the update.
+                var held = error as IOException;
+                if (!bestEffort || held == null || !(UpdateService.IsSharingViolation(held) || (held.HResult & 0xFFFF) == 145))
                     throw;
                 return false;
             }
