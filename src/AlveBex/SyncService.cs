@@ -185,7 +185,7 @@ namespace AlveBex
                         cancellationToken.ThrowIfCancellationRequested();
                         await github.PublishReleaseIndexAsync(repository, release, token, cancellationToken).ConfigureAwait(false);
                         SaveScanCache(scanCache);
-                        return new SyncResult { ScannedFiles = scan.IncludedFiles.Count + scan.ExcludedPaths.Count, WasCurrent = true, Version = previous.Version };
+                        return new SyncResult { ScannedFiles = scan.IncludedFiles.Count + scan.ExcludedPaths.Count, PublishedFiles = newManifest.Files.Count, WasCurrent = true, Version = previous.Version };
                     }
                     // Bundles are counted before upload, plus two more assets, one of them the
                     // versioned manifest. Older bundles are not removed here, so with 990 existing
@@ -225,6 +225,7 @@ namespace AlveBex
                         ScannedFiles = scan.IncludedFiles.Count + scan.ExcludedPaths.Count,
                         ChangedFiles = changedFiles.Count,
                         DeletedFiles = deletedCount,
+                        PublishedFiles = newManifest.Files.Count,
                         UploadedBundles = bundles.Count,
                         Version = newManifest.Version,
                         WasCurrent = false

@@ -140,6 +140,9 @@ namespace AlveBex
         /// <summary>Удалено из выкачки.</summary>
         public int DeletedFiles { get; set; }
 
+        /// <summary>Файлов в опубликованном манифесте.</summary>
+        public int PublishedFiles { get; set; }
+
         /// <summary>Сколько ZIP-томов загружено.</summary>
         public int UploadedBundles { get; set; }
 

@@ -74,6 +74,14 @@ namespace Brinevan
                     "a confirmed report sends each part through the support chat in order");
                 assert(opened.Single().Item1 == "Fixture file failure" && opened.Single().Item2 && new SupportChatStorage(store.Folder).Load().TicketId == SupportChatTests.TicketId,
                     "after sending, support opens as sent and the chat keeps the report's ticket");
+
+                fixture.Requests.Clear();
+                Task withDiagnostic = launcher.ShowUpdaterErrorAsync(detailed, "apply", new string('d', 3000));
+                UiTests.WaitFor(launcher.Window, () => withDiagnostic.IsCompleted, "error report with a caller's diagnostic");
+                withDiagnostic.GetAwaiter().GetResult();
+                sent = fixture.Requests.Where(r => r.Method == "POST").Select(r => (string)Storage.Json().Deserialize<Dictionary<string, object>>(r.Body)["message"]).ToList();
+                assert(sent.Count > 2 && sent.All(m => m.Length <= 2000) && sent[1].StartsWith("Диагностика файлов (часть 1):\n"),
+                    "a report with a long caller diagnostic is cut to 2000 characters and the file diagnostics follow in parts");
             }
             finally { launcher.Window.Close(); fixture.Http.Dispose(); }
         }

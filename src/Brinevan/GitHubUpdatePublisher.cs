@@ -119,10 +119,10 @@ namespace Brinevan
     {
         internal int Files, Reused, Deleted, RetainedRelease;
 
-        /// <summary>Files uploaded, files left as published, deletions, and the files the scan kept active.</summary>
+        /// <summary>Files uploaded, files left as published, deletions, and the files active in the published manifest.</summary>
         internal static PublishResult From(SyncResult result)
         {
-            return new PublishResult { Files = result.ChangedFiles, Reused = result.ScannedFiles - result.ChangedFiles, Deleted = result.DeletedFiles, RetainedRelease = result.ScannedFiles };
+            return new PublishResult { Files = result.ChangedFiles, Reused = result.PublishedFiles - result.ChangedFiles, Deleted = result.DeletedFiles, RetainedRelease = result.PublishedFiles };
         }
     }
 }

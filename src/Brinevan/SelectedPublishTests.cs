@@ -464,6 +464,8 @@ namespace Brinevan
                 fixture.Release.assets.Any(a => a.id == fixture.ManifestAsset.id) &&
                 fixture.Release.assets.Any(a => a.id == fixture.BundleAsset.id),
                 "six DAT publication retains absent-local Localization.ini chunks and every previous asset for interrupted clients");
+            assert(PublishResult.From(result).RetainedRelease == manifest.Files.Count && manifest.Files.Count > selected.Count,
+                "the publish result counts the files active in the published manifest, not only the selected ones");
             PublicReleaseIndex publicIndex = JsonStore.Deserialize<PublicReleaseIndex>(
                 Encoding.UTF8.GetString(handler.Uploads.Single(u => u.Name == "release-index.json").Bytes));
             // The public index must still list the old package and must point at the newly

@@ -330,11 +330,12 @@ namespace Brinevan {
         }
 
         internal async Task ShowUpdaterErrorAsync(Exception error, string operation, string diagnostic = null) {
-            // When a caller supplies its own diagnostic text, the report is assembled without the
-            // 2000-character trimming that BuildErrorReport applies.
+            // When a caller supplies its own diagnostic text, the report is cut to 2000 characters
+            // the same way BuildErrorReport cuts its own.
             string fullReport = diagnostic == null
                 ? BuildErrorReport(error, operation)
                 : "Апдейтер: " + SelfUpdateService.CurrentVersion.ToString(3) + "\nОперация: " + operation + "\n\nУ пользователя ошибка (" + error.Message + ")\n\n" + diagnostic + "\n" + error;
+            if (fullReport.Length > 2000) fullReport = fullReport.Substring(0, 1999) + "…";
             List<string> reports = new List<string> { fullReport };
             var details = AlveBex.UpdateService.FailureDetails(error);
             // This splits the diagnostics into parts the same way BuildErrorReports does, and the
@@ -419,6 +420,7 @@ namespace Brinevan {
                 try {
                     await BrinevanSupportBackend.ReportUpdaterErrorReportsAsync(reports, CancellationToken.None);
                 } catch (Exception) {
+                    sendNow = false;
                     Notice(Locale.T("Не удалось отправить отчет в бэкенд."));
                 } finally { reportingError = false; }
             }
@@ -675,7 +677,7 @@ namespace Brinevan {
             if (!enabled) return;
             serverContentTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
             serverContentTimer.Tick += async delegate { await RefreshServerContentAsync(); };
-            Window.Loaded += async delegate { await RefreshServerContentAsync(); };
+            Window.Loaded += delegate { StartServerContentUpdates(); };
         }
 
         internal void ApplyServerContentLanguage() {
