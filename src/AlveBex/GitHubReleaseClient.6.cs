@@ -80,7 +80,8 @@ namespace AlveBex
                 // upload never goes live.
                 byte[] uploaded = await DownloadAssetBytesAsync(pending, token, cancellationToken).ConfigureAwait(false);
                 if (!payload.SequenceEqual(uploaded)) throw InvalidIndex();
-                // Last cancellation point; after this the live assets start changing.
+                // Last cancellation point; after this the live assets start changing, so the swap
+                // below runs to its end.
                 cancellationToken.ThrowIfCancellationRequested();
 
                 Exception publicationFailure = null;
@@ -89,17 +90,17 @@ namespace AlveBex
                     // The previous slot is cleared first because the current index is about to be
                     // renamed into that name.
                     if (existingIndex != null && existingPrevious != null)
-                        await DeleteAssetAsync(repository, existingPrevious.id, token, cancellationToken).ConfigureAwait(false);
+                        await DeleteAssetAsync(repository, existingPrevious.id, token, CancellationToken.None).ConfigureAwait(false);
                     if (existingIndex != null)
                         await RenameAssetAsync(
                             repository,
                             existingIndex.id,
                             ReleaseIndexPreviousName,
                             token,
-                            cancellationToken).ConfigureAwait(false);
+                            CancellationToken.None).ConfigureAwait(false);
                     // The pending upload takes the live name last, so until now the old index
                     // stayed reachable under one of the two names.
-                    await RenameAssetAsync(repository, pending.id, ReleaseIndexName, token, cancellationToken)
+                    await RenameAssetAsync(repository, pending.id, ReleaseIndexName, token, CancellationToken.None)
                         .ConfigureAwait(false);
                 }
                 catch (Exception exception)

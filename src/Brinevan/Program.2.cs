@@ -262,7 +262,7 @@ namespace Brinevan {
                 if (args.Length == 2 && args[0] == "--apply-self-update")
                     return SelfUpdateInstall.Run(args[1]);
                 if (args.Length == 2 && args[0] == "--self-update-test") { SelfUpdateTests.Run(args[1]); return 0; }
-                if (args.Length > 0 && args[0] == "--self-test") { SelfTests.Run(args[1]); return 0; }
+                if (args.Length == 2 && args[0] == "--self-test") { SelfTests.Run(args[1]); return 0; }
                 if (args.Length == 2 && args[0] == "--publish-test") { SelectedPublishTests.RunStandalone(args[1], true); return 0; }
                 if (args.Length == 2 && args[0] == "--support-chat-test") { SupportChatTests.RunStandalone(args[1]); return 0; }
                 if (args.Length == 2 && args[0] == "--selected-publish-test") { SelectedPublishTests.RunStandalone(args[1], false); return 0; }
@@ -272,7 +272,7 @@ namespace Brinevan {
                 if (args.Length == 2 && args[0] == "--receive-plan-test") { DownloadTests.RunReceivingStandalone(args[1]); return 0; }
                 if (args.Length == 2 && args[0] == "--autologin-diagnostics-test") { AutoLoginDiagnosticsTests.RunStandalone(args[1]); return 0; }
                 if (args.Length == 2 && args[0] == "--download-lock-probe") return DownloadTests.ProbeUpdateLock(args[1]);
-                if (args.Length > 0 && args[0] == "--github-test") { GitHubTests.Live(args[1]); return 0; }
+                if (args.Length == 2 && args[0] == "--github-test") { GitHubTests.Live(args[1]); return 0; }
                 if (args.Length == 3 && args[0] == "--renderer-test") {
                     LaunchOptionsTests.Probe(args[1], args[2]);
                     return 0;
@@ -297,7 +297,7 @@ namespace Brinevan {
         // names a WPF type fails there, so the command-line and test modes above must not share it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int RunWindow(string[] args) {
-            bool render = args.Length > 0 && args[0] == "--render";
+            bool render = args.Length == 2 && args[0] == "--render";
             bool uiTest = args.Length > 0 && (args[0] == "--ui-test" || args[0] == "--appearance-test" || args[0] == "--admin-ui-test" || args[0] == "--self-update-ui-test" || args[0] == "--error-report-test");
             bool completeSelfUpdate = args.Length == 2 && args[0] == "--self-update-complete";
             // Only a normal start needs admin rights. Render previews and UI tests run
@@ -343,7 +343,7 @@ namespace Brinevan {
                 UiTests.Run(args[1], false, true);
                 return 0;
             }
-            if (args.Length > 0 && args[0] == "--ui-test") {
+            if (args.Length == 2 && args[0] == "--ui-test") {
                 app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 UiTests.Run(args[1], false, false);
                 return 0;

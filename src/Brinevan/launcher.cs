@@ -613,13 +613,14 @@ namespace Brinevan {
                 var dialogFile = new Microsoft.Win32.OpenFileDialog { Multiselect = true, Title = Locale.T("Выберите файлы для публикации") };
                 if (dialogFile.ShowDialog() != true) return Task.FromResult(0);
                 var relative = new List<string>();
+                var folder = Path.GetFullPath(clientFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 foreach (var file in dialogFile.FileNames) {
                     var path = Path.GetFullPath(file);
-                    // Selected files must be inside the client folder. Their paths are made
-                    // relative with forward slashes, for example "data/a.pak" when the folder ends
-                    // with a separator.
-                    if (!path.StartsWith(Path.GetFullPath(clientFolder), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(Locale.T("Файл должен находиться в папке апдейтера."));
-                    relative.Add(path.Substring(Path.GetFullPath(clientFolder).Length).Replace("\\", "/"));
+                    // Selected files must be inside the client folder, not in a sibling whose name
+                    // starts with its name. Their paths are made relative with forward slashes,
+                    // for example "data/a.pak".
+                    if (!path.StartsWith(folder, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(Locale.T("Файл должен находиться в папке апдейтера."));
+                    relative.Add(path.Substring(folder.Length).Replace("\\", "/"));
                 }
                 return publishFiles(relative.ToArray(), true);
             }));
