@@ -22,25 +22,24 @@ internal static class DownloadQueue {
         using (var stop = CancellationTokenSource.CreateLinkedTokenSource(token)) {
             var downloading = new List<Job<T>>();   // качаются сейчас
             var installing = new List<Job<T>>();    // ставятся сейчас
-            var installed = new Queue<Job<T>>();    // скачаны, ждут установщик
+            var downloaded = new Queue<Job<T>>();   // скачаны, ждут установщик
             int queued = 0; long pending = 0, bytes = 0;
             // начальное число потоков — по числу процессоров, но не больше 4
             var limit = new DownloadLimit(Math.Max(1, Math.Min(4, processors)), true);
             var cpu = new CpuLoad();
             var tick = Stopwatch.StartNew();
-            Task install0(Job<T> job) => install(job.File, stop.Token);
             Exception failed = null;
             try {
                 // Keep looping while files remain unqueued or any job is downloading, waiting or
                 // installing.
-                while (queued < files.Count || downloading.Count + installing.Count + installed.Count > 0) {
+                while (queued < files.Count || downloading.Count + installing.Count + downloaded.Count > 0) {
                     stop.Token.ThrowIfCancellationRequested();
                     if (pulse != null) pulse();
                     foreach (var job in downloading.Where(j => j.Task.IsCompleted).ToArray()) {
                         // Awaiting a completed task rethrows its failure, which ends the loop
                         // through the catch below.
                         await job.Task.ConfigureAwait(false);
-                        downloading.Remove(job); installed.Enqueue(job);
+                        downloading.Remove(job); downloaded.Enqueue(job);
                     }
                     foreach (var job in installing.Where(j => j.Task.IsCompleted).ToArray()) {
                         await job.Task.ConfigureAwait(false);
@@ -48,23 +47,22 @@ internal static class DownloadQueue {
                         // downloading and downloaded-but-uninstalled files.
                         installing.Remove(job); pending -= job.Size; bytes += job.Size;
                     }
-                    var now = tick.Elapsed;
-                    if (now.TotalSeconds >= 2) {
+                    if (tick.Elapsed.TotalSeconds >= 2) {
                         double total = tick.Elapsed.TotalSeconds;
                         transfers.Sample(total);
                         // Rate is installed bytes per second, e.g. 300 MiB over 2.5 s gives 120
                         // MiB/s. A waiting install queue and CPU at or above 85% are also passed
                         // in.
-                        limit.Sample(bytes / total, installed.Count > 0, (cpuSample == null ? cpu.Sample() : cpuSample()) >= 0.85);
+                        limit.Sample(bytes / total, downloaded.Count > 0, (cpuSample == null ? cpu.Sample() : cpuSample()) >= 0.85);
                         bytes = 0; tick.Restart();
                     }
-                    while (installed.Count > 0 && installing.Count < limit.Limit) {
-                        var job = installed.Dequeue();
-                        job.Task = Task.Run(() => install0(job), stop.Token);
+                    while (downloaded.Count > 0 && installing.Count < limit.Limit) {
+                        var job = downloaded.Dequeue();
+                        job.Task = Task.Run(() => install(job.File, stop.Token), stop.Token);
                         installing.Add(job);
                     }
                     // Jobs in all three stages together are capped at 32.
-                    while (queued < files.Count && downloading.Count + installing.Count + installed.Count < 32) {
+                    while (queued < files.Count && downloading.Count + installing.Count + downloaded.Count < 32) {
                         // Zero or negative sizes count as 1 byte, so every job takes some budget.
                         long need = Math.Max(1L, size(files[queued]));
                         // With nothing pending, a file larger than the whole budget still starts,
@@ -75,8 +73,7 @@ internal static class DownloadQueue {
                         job.Task = Task.Run(() => download(job.File, stop.Token), stop.Token);
                         downloading.Add(job);
                     }
-                    var due = downloading.Concat(installing);
-                    var busy = due.Select(j => j.Task).ToList();
+                    var busy = downloading.Concat(installing).Select(j => j.Task).ToList();
                     // The 100 ms delay wakes the loop to resample and dispatch installs even when
                     // no job finishes.
                     if (busy.Count > 0) await Task.WhenAny(busy.Concat(new[] { Task.Delay(100, stop.Token) })).ConfigureAwait(false);

@@ -51,19 +51,18 @@ namespace AlveBex
                 if (current == null || current.id != release.id) throw InvalidIndex();
                 // Uploading the pending copy briefly adds one asset, so a release already at 1000
                 // assets cannot take it.
-                if (current.assets.Count >= 1000)
+                if (current.assets.Count >= SyncService.MaximumReleaseAssets)
                     throw new InvalidOperationException(Locale.T(
                         "Для безопасной публикации временно потребуется ") + (current.assets.Count + 1) +
-                        Locale.T(" assets, а GitHub Release допускает максимум ") + 1000 +
+                        Locale.T(" assets, а GitHub Release допускает максимум ") + SyncService.MaximumReleaseAssets +
                         Locale.T(". Создайте новый release tag или увеличьте размер пакета."));
                 GitHubAsset existingIndex = current.assets.SingleOrDefault(asset => asset.name == ReleaseIndexName);
                 GitHubAsset existingPrevious = current.assets.SingleOrDefault(asset => asset.name == ReleaseIndexPreviousName);
 
-                PublicReleaseIndex replacement = new PublicReleaseIndex();
-                replacement.Schema = 1;
-                replacement.Repository = repository.FullName;
-                replacement.Release = CopyRelease(current);
-                PublicReleaseIndex index = replacement;
+                PublicReleaseIndex index = new PublicReleaseIndex();
+                index.Schema = 1;
+                index.Repository = repository.FullName;
+                index.Release = CopyRelease(current);
                 // The index lists only payload assets, never itself, its previous copy or pending
                 // uploads.
                 index.Release.assets.RemoveAll(asset => IsReleaseIndexAsset(asset.name));

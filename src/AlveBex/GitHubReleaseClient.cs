@@ -47,7 +47,7 @@ namespace AlveBex {
           !string.Equals(index.Repository, repository.FullName,
             StringComparison.OrdinalIgnoreCase) || index.Release == null ||
           index.Release.id <= 0 || index.Release.tag_name != tag ||
-          index.Release.assets == null || index.Release.assets.Count > 1000)
+          index.Release.assets == null || index.Release.assets.Count > SyncService.MaximumReleaseAssets)
         throw InvalidIndex();
       // Names compare case-sensitively and ids must also be unique, so two assets can never share
       // either.
@@ -95,7 +95,7 @@ namespace AlveBex {
           reset <= 253402300799L;
       if (hasReset)
         retry = new DateTimeOffset(1970, 1, 1, 0, 0, 0,
-          TimeSpan.Zero).AddSeconds((double)reset);
+          TimeSpan.Zero).AddSeconds(reset);
       if (response.Headers.RetryAfter != null) {
         var after = response.Headers.RetryAfter.Date ??
           now.Add(response.Headers.RetryAfter.Delta ?? TimeSpan.Zero);

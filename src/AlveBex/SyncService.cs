@@ -17,7 +17,7 @@ namespace AlveBex
     {
         private const long DefaultBundleTargetBytes = 512L * 1024L * 1024L;
         private const long MaximumBundleTargetBytes = 1900L * 1024L * 1024L;
-        private const int MaximumReleaseAssets = 1000;
+        internal const int MaximumReleaseAssets = 1000;
         private readonly Action<string> _status;
         private readonly long _bundleTargetBytes;
         private readonly Func<GitHubReleaseClient> _githubFactory;

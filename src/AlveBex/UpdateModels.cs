@@ -452,8 +452,8 @@ namespace AlveBex
             {
                 // The 20-byte ZIP64 locator sits immediately before the end-of-central-directory
                 // record, so its offset follows from where that record was found in the tail.
-                long zip64End = assetSize - trailerLength + end - 20;
-                byte[] locator = await read(zip64End, 20).ConfigureAwait(false);
+                long locatorOffset = assetSize - trailerLength + end - 20;
+                byte[] locator = await read(locatorOffset, 20).ConfigureAwait(false);
                 // The locator must point to disk 0 and report one disk in total.
                 if (U32(locator, 0) != 0x07064B50L || U32(locator, 4) != 0 || U32(locator, 16) != 1)
                 {

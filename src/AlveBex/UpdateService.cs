@@ -934,10 +934,10 @@ namespace AlveBex
                                 report(file.Path, false);
                             },
                             cancellation,
-                            duration =>
+                            logicalBytes =>
                             {
                                 lock (progressGate)
-                                    estimate.Received(duration, estimateClock.Elapsed.TotalSeconds);
+                                    estimate.Received(logicalBytes, estimateClock.Elapsed.TotalSeconds);
                             }).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) { throw; }
@@ -970,10 +970,10 @@ namespace AlveBex
                                     }
                                     report(file.Path, false);
                                 },
-                                duration =>
+                                logicalBytes =>
                                 {
                                     lock (progressGate)
-                                        estimate.Received(duration, estimateClock.Elapsed.TotalSeconds);
+                                        estimate.Received(logicalBytes, estimateClock.Elapsed.TotalSeconds);
                                 }).ConfigureAwait(false);
                             // Assembly runs in parallel, but installs and receipt commits run one
                             // at a time.
@@ -1028,7 +1028,7 @@ namespace AlveBex
                         report(currentPath, true);
                     await DownloadQueue.RunAsync(changed, f => f.Size, acquire, assemble,
                             github.Transfers, token, Environment.ProcessorCount,
-                            null, () => report(null, false), 512L * 1024 * 1024).ConfigureAwait(false);
+                            null, () => report(null, false), DownloadQueue.PendingBytes).ConfigureAwait(false);
                 }
                 // Obsolete files are deleted only after every changed file has been installed. If
                 // any download fails, nothing is removed.
@@ -1061,10 +1061,10 @@ namespace AlveBex
                 journal.Complete();
                 downloads.Complete();
                 // WasCurrent is true only when nothing was updated or deleted.
-                var success = changed.Count == 0 && obsolete.Count == 0;
+                var wasCurrent = changed.Count == 0 && obsolete.Count == 0;
                 ReportProgress(Locale.T("Клиент актуален"), Locale.T("Обновлено файлов: ") + changed.Count +
                     Locale.T(", удалено: ") + obsolete.Count, 100, false);
-                return new UpdateResult { WasCurrent = success, UpdatedFiles = changed.Count, DeletedFiles = obsolete.Count };
+                return new UpdateResult { WasCurrent = wasCurrent, UpdatedFiles = changed.Count, DeletedFiles = obsolete.Count };
             }
         }
 
