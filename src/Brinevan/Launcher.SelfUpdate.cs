@@ -113,15 +113,15 @@ namespace Brinevan
                     SetUpdateActionsEnabled(false);
                     Window.IsEnabled = false;
                     SetStatus(Locale.T("Обновляем апдейтер"), Locale.T("Сейчас он закроется и откроется снова"), 0, null);
-                    var plan = await StartSelfUpdate(pendingSelfUpdate, cts.Token);
+                    var planPath = await StartSelfUpdate(pendingSelfUpdate, cts.Token);
                     cts.Token.ThrowIfCancellationRequested();
                     if (!closed && !closeRequested)
                     {
-                        var claimed = SelfUpdateInstall.ReadPlan(plan);
+                        var claimed = SelfUpdateInstall.ReadPlan(planPath);
                         // The commit marker carries the plan's nonce and is written before
                         // closing. The window closes only if nobody has already closed it or asked
                         // it to close.
-                        SelfUpdateInstall.Marker(Path.GetDirectoryName(plan), "commit", claimed.Nonce);
+                        SelfUpdateInstall.Marker(Path.GetDirectoryName(planPath), "commit", claimed.Nonce);
                         Window.Close();
                     }
                 }
@@ -207,6 +207,6 @@ namespace Brinevan
             }
         }
         private async void RefreshTelegramFeed() { await RefreshTelegramFeedAsync(); }
-        private async void CleanupSocialClientAsync() { telegramFeedTimer.Start(); await RefreshTelegramFeedAsync(); }
+        private async void StartTelegramFeedUpdates() { telegramFeedTimer.Start(); await RefreshTelegramFeedAsync(); }
     }
 }

@@ -75,8 +75,7 @@ namespace Brinevan
             using (HttpResponseMessage response = await client.GetAsync("https://game-server.example/api/stats/online", token).ConfigureAwait(false))
             {
             response.EnsureSuccessStatusCode();
-            string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            return ParseServerOnline(json);
+            return ParseServerOnline(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }}
         }
 

@@ -101,12 +101,12 @@ namespace Brinevan {
   /// </summary>
   public Launcher(Storage store, bool preview) : this(store,preview,AppDomain.CurrentDomain.BaseDirectory,!preview,true) {}
   internal Launcher(Storage store, bool preview, string applicationFolder, bool selfUpdate=false, bool monitoring=true) {
-   storage=store;clientFolder=System.IO.Path.GetFullPath(applicationFolder);using(var paper=Program.Resource("Main.xaml"))Window=(Window)System.Windows.Markup.XamlReader.Load(paper);
+   storage=store;clientFolder=System.IO.Path.GetFullPath(applicationFolder);using(var stream=Program.Resource("Main.xaml"))Window=(Window)System.Windows.Markup.XamlReader.Load(stream);
    System.Windows.Shell.WindowChrome.SetWindowChrome(Window,new System.Windows.Shell.WindowChrome{CaptionHeight=0,ResizeBorderThickness=new Thickness(6),GlassFrameThickness=new Thickness(0),CornerRadius=new CornerRadius(0),UseAeroCaptionButtons=false});
    Find<TextBlock>("LauncherVersion").Text="BRINEVAN / LAUNCHER "+SelfUpdateService.CurrentVersion.ToString(3);
    LoadBannerImage("LauncherLogo","brinevan-logo.png",96);Window.Icon=Find<Image>("LauncherLogo").Source;LoadBannerImage("HeroImage","launcher-gothic.jpg",1600);LoadBannerImage("NewsHeroImage","news-portal.jpg",1100);LoadBannerImage("NewsUpdateImage","launcher-gothic.jpg",900);LoadBannerImage("NewsCommunityImage","news-portal.jpg",700);
    // Clip the home page to its current size so oversized banner images do not draw outside it.
-   var hero=Find<Grid>("HomePage");hero.SizeChanged+=(_,__)=>hero.Clip=new System.Windows.Media.RectangleGeometry(new Rect(0,0,hero.ActualWidth,hero.ActualHeight));
+   var homePage=Find<Grid>("HomePage");homePage.SizeChanged+=(_,__)=>homePage.Clip=new System.Windows.Media.RectangleGeometry(new Rect(0,0,homePage.ActualWidth,homePage.ActualHeight));
    ConfigureDownloadProgress();
    ConfigureBannerVideo();
    // Executable is overwritten on every start, so a value stored in settings is never used.

@@ -149,7 +149,7 @@ namespace Brinevan
             composer.ColumnDefinitions.Add(new ColumnDefinition());
             composer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
             composer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            supportInput = new TextBox { Text = supportState.Draft ?? "", MaxLength = 2000, Height = 88,
+            supportInput = new TextBox { Text = supportState.Draft ?? "", MaxLength = SupportChatClient.MaxMessageLength, Height = 88,
                 AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
                 VerticalContentAlignment = VerticalAlignment.Top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 Background = Brush("#20242D"), Foreground = System.Windows.Media.Brushes.White,
@@ -416,7 +416,7 @@ namespace Brinevan
             try
             {
                 // Files over 8 MB (8,388,608 bytes) are rejected before being read into memory.
-                if (new FileInfo(dialog.FileName).Length > 8 * 1024 * 1024)
+                if (new FileInfo(dialog.FileName).Length > SupportChatClient.MaxImageBytes)
                 { SupportStatus(Locale.T("Размер изображения — до 8 МБ."), true); return; }
                 var extension = Path.GetExtension(dialog.FileName).ToLowerInvariant();
                 // The MIME type comes from the extension only; the file content is not inspected

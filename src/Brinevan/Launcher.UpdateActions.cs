@@ -97,7 +97,7 @@ namespace Brinevan {
         private void ConfigureUpdateActions() {
             var menu = Find<Popup>("UpdateActionsMenu");
             var repair = Find<Button>("RepairClientAction");
-            repair.Click += async (s, e) => { await AssistClientMergeAsync(); };
+            repair.Click += async (s, e) => { await RepairClientAsync(); };
             menu.Opened += (s, e) => repair.Focus();
             // The same handler is attached to the window and to the popup content, because the
             // popup is its own visual tree and key presses inside it do not reach the window's
@@ -133,7 +133,7 @@ namespace Brinevan {
 
         private void StartVersionMonitoring() {
             // The update service gets no logger, so background checks produce no progress text.
-            VersionCheck = token => new UpdateService((Action<string>)null).CheckAsync(GitHubConfig(), token);
+            VersionCheck = token => new UpdateService(null).CheckAsync(GitHubConfig(), token);
             // The first check runs on load. The 60-second timer is created only after that check
             // finishes, so the two do not overlap at startup.
             Window.Loaded += async (s, e) => {
@@ -198,10 +198,10 @@ namespace Brinevan {
                 // count is long, so a huge count cannot wrap. LimitExceeded lets callers tell an
                 // over-size image from other write failures after the throw.
                 var length = Position + count;
-                if (length > 8388608) { LimitExceeded = true; throw new SupportChatException("Image is too large", 400); }
+                if (length > SupportChatClient.MaxImageBytes) { LimitExceeded = true; throw new SupportChatException("Image is too large", 400); }
                 // Capacity at least doubles but is capped at the limit. For example, at capacity
                 // 6000000 a write ending at 6000100 grows it to 8388608, not 12000000.
-                if (length > Capacity) Capacity = (int)Math.Min(8388608, Math.Max(length, Capacity * 2L));
+                if (length > Capacity) Capacity = (int)Math.Min(SupportChatClient.MaxImageBytes, Math.Max(length, Capacity * 2L));
                 base.Write(buffer, offset, count);
             }
             /// <summary>
@@ -213,7 +213,7 @@ namespace Brinevan {
             /// Write.
             /// </summary>
             public override void SetLength(long length) {
-                if (length > 8388608) { LimitExceeded = true; throw new SupportChatException("Image is too large", 400); }
+                if (length > SupportChatClient.MaxImageBytes) { LimitExceeded = true; throw new SupportChatException("Image is too large", 400); }
                 base.SetLength(length);
             }
         }

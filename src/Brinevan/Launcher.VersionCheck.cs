@@ -14,8 +14,8 @@ namespace Brinevan
 		/// <summary>
 		/// async void: exceptions from Update surface on the dispatcher, not to the caller.
 		/// </summary>
-		async void CheckFiles(object sender, RoutedEventArgs e) { await AssistClientMergeAsync(); }
-		async Task AssistClientMergeAsync()
+		async void CheckFiles(object sender, RoutedEventArgs e) { await RepairClientAsync(); }
+		async Task RepairClientAsync()
 		{
 			CloseUpdateActions();
 			await Update(true);

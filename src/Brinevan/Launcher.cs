@@ -278,7 +278,7 @@ namespace Brinevan {
                 // The file diagnostics are inlined only when they fit together with the prefix and
                 // closing under 2000 characters. Otherwise a note says they follow as separate
                 // messages, which BuildErrorReports then produces.
-                if (prefix.Length + closing.Length + technical.Length + diagnostic.Text.Length < 2000) technical.Append(diagnostic.Text);
+                if (prefix.Length + closing.Length + technical.Length + diagnostic.Text.Length < SupportChatClient.MaxMessageLength) technical.Append(diagnostic.Text);
                 else technical.AppendLine(suffix);
             }
             string prefix2 = "У пользователя ошибка (", suffix2 = ")\n\n";
@@ -286,7 +286,7 @@ namespace Brinevan {
             // prefix, closing and technical text, minus one for the ellipsis, capped at 800. With
             // 1500 characters already used and the 23-character prefix and closing, it gets
             // min(800, 2000-23-1500-1) = 476.
-            int messageLength = Math.Max(0, Math.Min(800, 2000 - prefix2.Length - suffix2.Length - technical.Length - 1));
+            int messageLength = Math.Max(0, Math.Min(800, SupportChatClient.MaxMessageLength - prefix2.Length - suffix2.Length - technical.Length - 1));
             string message = error.Message;
             // A zero budget drops the message entirely; otherwise one character is kept back so
             // the ellipsis still fits within the budget.
@@ -296,7 +296,7 @@ namespace Brinevan {
             string report = technical.ToString();
             // Cutting at 1999 and adding one ellipsis character keeps every report at no more than
             // 2000 characters, even after the stack trace has been appended.
-            return report.Length > 2000 ? report.Substring(0, 1999) + "…" : report;
+            return report.Length > SupportChatClient.MaxMessageLength ? report.Substring(0, SupportChatClient.MaxMessageLength - 1) + "…" : report;
         }
 
         internal static List<string> BuildErrorReports(Exception error, string operation) {
@@ -312,7 +312,7 @@ namespace Brinevan {
                 // Each part, header included, has to fit in 2000 characters. A long line splits at
                 // the last newline inside the window, and when there is none the split is a hard
                 // cut.
-                int length = Math.Min(2000 - header.Length, diagnostic.Text.Length - offset);
+                int length = Math.Min(SupportChatClient.MaxMessageLength - header.Length, diagnostic.Text.Length - offset);
                 if (offset + length < diagnostic.Text.Length) {
                     // LastIndexOf searches backward from the window end over exactly length
                     // characters, so the boundary it finds is never before offset.
@@ -335,7 +335,7 @@ namespace Brinevan {
             string fullReport = diagnostic == null
                 ? BuildErrorReport(error, operation)
                 : "Апдейтер: " + SelfUpdateService.CurrentVersion.ToString(3) + "\nОперация: " + operation + "\n\nУ пользователя ошибка (" + error.Message + ")\n\n" + diagnostic + "\n" + error;
-            if (fullReport.Length > 2000) fullReport = fullReport.Substring(0, 1999) + "…";
+            if (fullReport.Length > SupportChatClient.MaxMessageLength) fullReport = fullReport.Substring(0, SupportChatClient.MaxMessageLength - 1) + "…";
             List<string> reports = new List<string> { fullReport };
             var details = AlveBex.UpdateService.FailureDetails(error);
             // This splits the diagnostics into parts the same way BuildErrorReports does, and the
@@ -344,7 +344,7 @@ namespace Brinevan {
                 int offset = 0, part = 0;
                 while (offset < details.Text.Length) {
                     string header = "Диагностика файлов (часть " + (++part) + "):\n";
-                    int length = Math.Min(2000 - header.Length, details.Text.Length - offset);
+                    int length = Math.Min(SupportChatClient.MaxMessageLength - header.Length, details.Text.Length - offset);
                     if (offset + length < details.Text.Length) {
                         int boundary = details.Text.LastIndexOf('\n', offset + length - 1, length);
                         if (boundary >= offset) length = boundary - offset + 1;
@@ -399,8 +399,8 @@ namespace Brinevan {
                         MessageBoxResult choice = MessageBoxResult.Yes;
                         ExceptionHandler.Show(
                             ghost,
-                            MakeWindowsUpperCaseByLanguage(message),
-                            delegate () { choice = MessageBox.Show(ghost, MakeWindowsUpperCaseByLanguage(message), "Brinevan", MessageBoxButton.YesNo, MessageBoxImage.Warning); },
+                            ToUpperByLanguage(message),
+                            delegate () { choice = MessageBox.Show(ghost, ToUpperByLanguage(message), "Brinevan", MessageBoxButton.YesNo, MessageBoxImage.Warning); },
                             "Brinevan",
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
@@ -441,7 +441,7 @@ namespace Brinevan {
         /// <summary>
         /// Upper-cases the message box text with the casing rules of the selected language.
         /// </summary>
-        private static string MakeWindowsUpperCaseByLanguage(string text) {
+        private static string ToUpperByLanguage(string text) {
             return CultureInfo.GetCultureInfo(Locale.Language).TextInfo.ToUpper(text);
         }
 

@@ -81,8 +81,8 @@ namespace Brinevan {
       string hash;
       using (SHA256 sha = SHA256.Create())
         hash = BitConverter.ToString(sha.ComputeHash(image)).Replace("-", "").Substring(0, 16);
-      string private_dir = Path.Combine(dataFolder, "renderer", hash);
-      string helper = Path.Combine(private_dir, "BrinevanRendererProbe.exe");
+      string privateDirectory = Path.Combine(dataFolder, "renderer", hash);
+      string helper = Path.Combine(privateDirectory, "BrinevanRendererProbe.exe");
       helperPath(helper);
       // The file is rewritten whenever its bytes differ from the embedded image, so the helper
       // that runs always matches the one shipped inside the launcher.
@@ -90,7 +90,7 @@ namespace Brinevan {
         Storage.WriteAtomic(helper, image);
       ProcessStartInfo start = new ProcessStartInfo {
         FileName = helper, Arguments = "\"" + dxvk + "\"",
-        WorkingDirectory = private_dir, UseShellExecute = false, CreateNoWindow = true,
+        WorkingDirectory = privateDirectory, UseShellExecute = false, CreateNoWindow = true,
         WindowStyle = ProcessWindowStyle.Hidden,
         // Read stdout/stderr concurrently with WaitForExit. A synchronous
         // ReadToEnd/WaitForExit pair can stop draining either pipe once its buffer fills.
@@ -99,8 +99,8 @@ namespace Brinevan {
       };
       // Keep all backend diagnostics inside the private helper directory.
       start.EnvironmentVariables["DXVK_LOG_LEVEL"] = "none";
-      start.EnvironmentVariables["DXVK_LOG_PATH"] = private_dir;
-      start.EnvironmentVariables["DXVK_STATE_CACHE_PATH"] = private_dir;
+      start.EnvironmentVariables["DXVK_LOG_PATH"] = privateDirectory;
+      start.EnvironmentVariables["DXVK_STATE_CACHE_PATH"] = privateDirectory;
       start.EnvironmentVariables["DXVK_CONFIG_FILE"] = Path.Combine(system, "dxvk.conf");
       token.ThrowIfCancellationRequested();
       return probe == null ? Execute(start, token) : probe(start, token);

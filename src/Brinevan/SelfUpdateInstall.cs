@@ -238,8 +238,7 @@ namespace Brinevan {
         }
 
         internal static void CleanCompleted(string root) {
-            string basePath = SelfUpdateService.WorkPath(root, "placeholder");
-            basePath = Path.GetDirectoryName(basePath);
+            string basePath = Path.GetDirectoryName(SelfUpdateService.WorkPath(root, "placeholder"));
             if(!Directory.Exists(basePath)) return;
             foreach(string directory in Directory.GetDirectories(basePath)) {
                 Guid id;

@@ -24,7 +24,7 @@ namespace Brinevan
         public const int MaxImageBytes = 8 << 20;
 
         private readonly HttpClient http;
-        private readonly Uri website;
+        private readonly Uri baseUri;
         private readonly bool ownsHttp;
         internal TimeSpan ImageReadTimeout = TimeSpan.FromSeconds(15);
 
@@ -43,7 +43,7 @@ namespace Brinevan
                 throw new ArgumentException("Support requires HTTPS.", "baseUri");
 
             this.http = http;
-            this.website = baseUri;
+            this.baseUri = baseUri;
             this.ownsHttp = ownsHttp;
         }
 
@@ -54,7 +54,7 @@ namespace Brinevan
             string query = "?sessionId=" + Uri.EscapeDataString(sessionId);
             if (ticket.Length != 0) query += "&ticketId=" + Uri.EscapeDataString(ticket);
             using (HttpRequestMessage request = new HttpRequestMessage(
-                HttpMethod.Get, new Uri(website, "/api/support-request/history" + query)))
+                HttpMethod.Get, new Uri(baseUri, "/api/support-request/history" + query)))
             {
                 request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
                 SupportWireResponse value = await ReadAsync(request, token).ConfigureAwait(false);
@@ -108,7 +108,7 @@ namespace Brinevan
             string locale = String.IsNullOrWhiteSpace(value.Locale) ? "ru" : value.Locale.Trim();
 
             using (HttpRequestMessage request = new HttpRequestMessage(
-                HttpMethod.Post, new Uri(website, "/api/support-request/message")))
+                HttpMethod.Post, new Uri(baseUri, "/api/support-request/message")))
             {
                 request.Headers.UserAgent.ParseAdd("PrinoVio");
                 // Text-only sends go out as JSON; sends with an image switch to multipart form
@@ -163,8 +163,8 @@ namespace Brinevan
             // Image URLs from chat history are resolved against the site and must keep its scheme,
             // host and port, carry no user info, query or fragment, and match the ticket image
             // path, so downloads never leave the support site.
-            if (!Uri.TryCreate(website, imageUrl, out imageUri) ||
-                imageUri.Scheme != website.Scheme || imageUri.Host != website.Host || imageUri.Port != website.Port ||
+            if (!Uri.TryCreate(baseUri, imageUrl, out imageUri) ||
+                imageUri.Scheme != baseUri.Scheme || imageUri.Host != baseUri.Host || imageUri.Port != baseUri.Port ||
                 imageUri.UserInfo.Length != 0 || imageUri.Query.Length != 0 || imageUri.Fragment.Length != 0 ||
                 !Regex.IsMatch(imageUri.AbsolutePath,
                     @"^/api/support-request/image/SUP-\d{5,12}/[A-Za-z0-9._-]+\.(png|jpg|jpeg|webp|gif)$",
