@@ -109,8 +109,8 @@ namespace Brinevan
                 {
                     // The asset name comes from the "name=" query parameter. Single throws if that
                     // parameter is missing or appears twice.
-                    var query = request.RequestUri.Query.TrimStart('?').Split('&');
-                    var name = Uri.UnescapeDataString(query.Single(part => part.StartsWith("name=", StringComparison.Ordinal)).Substring(5));
+                    var parts = request.RequestUri.Query.TrimStart('?').Split('&');
+                    var name = Uri.UnescapeDataString(parts.Single(part => part.StartsWith("name=", StringComparison.Ordinal)).Substring(5));
                     var bytes = await request.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     // Cancellation is checked again after the body is read, so a token cancelled
                     // during the upload records nothing.
@@ -134,19 +134,19 @@ namespace Brinevan
                     request.RequestUri.AbsolutePath.StartsWith("/repos/fixture/changed/releases/assets/", StringComparison.Ordinal))
                 {
                     var id = long.Parse(request.RequestUri.Segments.Last());
-                    var request2 = JsonStore.Deserialize<GitHubAsset>(await request.Content.ReadAsStringAsync().ConfigureAwait(false));
+                    var rename = JsonStore.Deserialize<GitHubAsset>(await request.Content.ReadAsStringAsync().ConfigureAwait(false));
                     var asset = fixture.Release.assets.Single(a => a.id == id);
                     // Renaming onto a name another asset already uses answers 422, as the real API
                     // does. Promotion therefore has to remove or avoid the old asset first.
-                    if (fixture.Release.assets.Any(a => a.id != id && a.name == request2.name))
+                    if (fixture.Release.assets.Any(a => a.id != id && a.name == rename.name))
                         return Json((HttpStatusCode)422, new { message = "duplicate name" });
-                    Requests.Add("PATCH " + request2.name);
-                    asset.name = request2.name;
-                    asset.browser_download_url = "https://github.com/fixture/changed/releases/download/client-latest/" + Uri.EscapeDataString(request2.name);
+                    Requests.Add("PATCH " + rename.name);
+                    asset.name = rename.name;
+                    asset.browser_download_url = "https://github.com/fixture/changed/releases/download/client-latest/" + Uri.EscapeDataString(rename.name);
                     var upload = Uploads.SingleOrDefault(u => u.Id == id);
                     // Only a rename to release-index.json is mirrored into Uploads. Checks can
                     // then find the promoted index as the last upload under its public name.
-                    if (upload != null && request2.name == "release-index.json") upload.Name = request2.name;
+                    if (upload != null && rename.name == "release-index.json") upload.Name = rename.name;
                     return Json(HttpStatusCode.OK, asset);
                 }
                 if (method == "DELETE" && request.RequestUri.Host == "api.github.com" &&
@@ -325,7 +325,7 @@ namespace Brinevan
                 IgnoredDirectories = new List<string> { "Screenshots" },
                 DeletedFiles = new List<string> { "obsolete/old.dat" }
             };
-            var unchanged = new Dictionary<string, byte[]>(StringComparer.Ordinal)
+            var remoteFiles = new Dictionary<string, byte[]>(StringComparer.Ordinal)
             {
                 { "system/Interface.u", Bytes(41, 1) },
                 { "system/NpcName-e.dat", Bytes(75, 2) },
@@ -341,7 +341,7 @@ namespace Brinevan
                 // Each chunk then records its Offset as the stream position before writing.
                 using (var archive = schema == 2 ? new ZipArchive(memory, ZipArchiveMode.Create, true, Encoding.UTF8) : null)
                 {
-                    foreach (var item in unchanged)
+                    foreach (var item in remoteFiles)
                     {
                         var record = new UpdateFileRecord { Path = item.Key, Size = item.Value.LongLength, Sha256 = HashUtil.ComputeSha256(item.Value) };
                         if (archive == null)
@@ -376,7 +376,7 @@ namespace Brinevan
             fixture.Release.assets.Add(new GitHubAsset { id = 1, name = fixture.OldBundle, size = bundle.LongLength, browser_download_url = "https://github.com/fixture/changed/releases/download/client-latest/" + fixture.OldBundle });
             fixture.ManifestAsset = new GitHubAsset { id = 2, name = "manifest-20200101-000000-fixture.json", browser_download_url = "https://github.com/fixture/changed/releases/download/client-latest/manifest-20200101-000000-fixture.json" };
             fixture.Release.assets.Add(fixture.ManifestAsset);
-            Put(fixture, "system/Interface.u", unchanged["system/Interface.u"], fixture.Generated.AddHours(-1));
+            Put(fixture, "system/Interface.u", remoteFiles["system/Interface.u"], fixture.Generated.AddHours(-1));
             // Seed 7 against seed 2 gives the same 75-byte size with different content, so only
             // hashing or the mtime can reveal the change.
             Put(fixture, "system/NpcName-e.dat", Bytes(75, 7), fixture.Generated.AddHours(1));
@@ -613,12 +613,12 @@ namespace Brinevan
             using (Lock(fixture, "system/NpcName-e.dat"))
             using (Lock(fixture, "textures/new.utx"))
                 result = Publish(fixture, handler, (changed, deleted) => { reviewed = deleted; return Task.FromResult(true); });
-            var manifest = ManifestValidator.ToPathMap(fixture.Manifest);
+            var records = ManifestValidator.ToPathMap(fixture.Manifest);
             // Only remote-only.ukx is missing and eligible. The INI default and the excluded paths
             // must not be reported as deletions. Two uploads, manifest then index, show that no
             // package was built.
-            assert(result.ChangedFiles == 0 && result.DeletedFiles == 1 && reviewed.SequenceEqual(new[] { "animations/remote-only.ukx" }) && !manifest.ContainsKey("animations/remote-only.ukx") &&
-                fixture.Manifest.DeletedFiles.Contains("animations/remote-only.ukx") && manifest.ContainsKey("system/Option.ini") && !manifest.ContainsKey("system/L2.log") && !manifest.ContainsKey("Screenshots/remote.dat") && handler.Uploads.Count == 2 && AppPaths.IsManifestAssetName(handler.Uploads[0].Name) && handler.Uploads[1].Name == "release-index.json",
+            assert(result.ChangedFiles == 0 && result.DeletedFiles == 1 && reviewed.SequenceEqual(new[] { "animations/remote-only.ukx" }) && !records.ContainsKey("animations/remote-only.ukx") &&
+                fixture.Manifest.DeletedFiles.Contains("animations/remote-only.ukx") && records.ContainsKey("system/Option.ini") && !records.ContainsKey("system/L2.log") && !records.ContainsKey("Screenshots/remote.dat") && handler.Uploads.Count == 2 && AppPaths.IsManifestAssetName(handler.Uploads[0].Name) && handler.Uploads[1].Name == "release-index.json",
                 "schema " + fixture.Manifest.SchemaVersion + ": deletion-only publish removes the eligible missing file, leaves excluded files unmanaged, and uploads no payload");
         }
         /// <summary>

@@ -238,8 +238,8 @@ namespace Brinevan
     var allDownloaded=JsonStore.Deserialize<UpdateManifest>(JsonStore.Serialize(manifest));allDownloaded.ExcludedExtensions.Clear();
     // Adding ".dat" is enough to change the exclusion set, and so the receipt path computed for
     // the same record.
-    var withLogExtension=JsonStore.Deserialize<UpdateManifest>(JsonStore.Serialize(manifest));withLogExtension.ExcludedExtensions.Add(".dat");
-    assert(PlanningReceipt(new DownloadJournal(allDownloaded),manifest.Files[0])!=PlanningReceipt(new DownloadJournal(withLogExtension),manifest.Files[0]),"download receipts use a separate identity when published extension exclusions change");
+    var withDatExtension=JsonStore.Deserialize<UpdateManifest>(JsonStore.Serialize(manifest));withDatExtension.ExcludedExtensions.Add(".dat");
+    assert(PlanningReceipt(new DownloadJournal(allDownloaded),manifest.Files[0])!=PlanningReceipt(new DownloadJournal(withDatExtension),manifest.Files[0]),"download receipts use a separate identity when published extension exclusions change");
    }
    finally{AppPaths.ClientRoot=oldClient;AppPaths.GameDirectory=oldGame;}
   }
@@ -345,11 +345,11 @@ namespace Brinevan
     // journal starts.
     File.WriteAllBytes(localFiles[0],PlanningBytes(20));JsonStore.SaveAtomic(AppPaths.InstalledManifestPath,baseline);
     journal.Begin(changed);
-    var completedPath=manifest.Files[2];
+    var completedFile=manifest.Files[2];
     // File 2 now holds its published bytes (value 22) and is committed. The resumed plan should
     // therefore contain only files 3 and 4.
-    File.WriteAllBytes(localFiles[2],PlanningBytes(22));journal.Commit(completedPath);
-    var completedReceipt=PlanningReceipt(journal,completedPath);
+    File.WriteAllBytes(localFiles[2],PlanningBytes(22));journal.Commit(completedFile);
+    var completedReceipt=PlanningReceipt(journal,completedFile);
     var receiptBytes=File.ReadAllBytes(completedReceipt);
     var precancelled=new CancellationTokenSource();
     try
@@ -358,7 +358,7 @@ namespace Brinevan
      // must stay byte for byte the same.
      precancelled.Cancel();bool cancelled=false;
      try{service.FindChangedFiles(manifest,precancelled.Token,false);}catch(OperationCanceledException){cancelled=true;}
-     assert(cancelled && journal.Completed(completedPath) && File.ReadAllBytes(completedReceipt).SequenceEqual(receiptBytes),"cancelling receiving leaves an already committed file receipt intact");
+     assert(cancelled && journal.Completed(completedFile) && File.ReadAllBytes(completedReceipt).SequenceEqual(receiptBytes),"cancelling receiving leaves an already committed file receipt intact");
     }finally{precancelled.Dispose();}
 
     progress.Clear();
@@ -366,7 +366,7 @@ namespace Brinevan
     // Begin runs with the reduced plan and must not rewrite the receipt of the file already
     // committed.
     journal.Begin(resumed);
-    assert(resumed.Select(file=>file.Path).SequenceEqual(manifest.Files.Skip(3).Select(file=>file.Path)) && progress.Count==2 && journal.Completed(completedPath) &&
+    assert(resumed.Select(file=>file.Path).SequenceEqual(manifest.Files.Skip(3).Select(file=>file.Path)) && progress.Count==2 && journal.Completed(completedFile) &&
      File.ReadAllBytes(completedReceipt).SequenceEqual(receiptBytes),"resume plans only the two unfinished files and Begin preserves the completed receipt");
     ReceivingIniPolicy(root,assert);
     // No test in this method serves package bytes. Any request would mean planning touched the
@@ -479,67 +479,67 @@ namespace Brinevan
    File.Delete(longFile);
    // First an empty client with no saved manifest is not mysteriously current. The check must not
    // touch releases or package bytes; it simply reports that the first complete update is required.
-   var trimmed=Create(false);var config=new UpdaterConfig();var identityService=trimmed.Service();
+   var fixture=Create(false);var config=new UpdaterConfig();var identityService=fixture.Service();
    // Reads on ranges longer than 800000 bytes (only the compressed 900000-byte texture qualifies)
    // never finish on their own, so the update can only stop through cancellation after the small
    // file is installed.
-   trimmed.ReadDelay=r=> r.Length>800000?-1:1;
+   fixture.ReadDelay=r=> r.Length>800000?-1:1;
    // With no saved manifest the check must report Outdated at once, without any request.
-   assert(identityService.CheckAsync(config,CancellationToken.None).GetAwaiter().GetResult()==UpdateAvailability.Outdated && trimmed.Requests.Count==0,"startup check detects an empty client without downloading game data");
+   assert(identityService.CheckAsync(config,CancellationToken.None).GetAwaiter().GetResult()==UpdateAvailability.Outdated && fixture.Requests.Count==0,"startup check detects an empty client without downloading game data");
    // The player INI exists before the first install, so the later check can show it survives an
    // incremental install.
    Directory.CreateDirectory(Path.Combine(root,"system"));File.WriteAllText(Path.Combine(root,"system/options.ini"),"player settings");
    // Hold back only the large zip part. Stop after the first independently verified file is installed.
-   using(var stop=new CancellationTokenSource()){var service=trimmed.Service(progress=>{if(File.Exists(Path.Combine(root,"system/a.bin")))stop.Cancel();});
+   using(var stop=new CancellationTokenSource()){var service=fixture.Service(progress=>{if(File.Exists(Path.Combine(root,"system/a.bin")))stop.Cancel();});
     var cancelled=false;try{service.UpdateAsync(config,stop.Token,false).GetAwaiter().GetResult();}catch(OperationCanceledException){cancelled=true;}
-    assert(cancelled && File.ReadAllBytes(Path.Combine(root,"system/a.bin")).SequenceEqual(trimmed.Expected["system/a.bin"]),"first verified file is installed immediately and survives cancellation");
+    assert(cancelled && File.ReadAllBytes(Path.Combine(root,"system/a.bin")).SequenceEqual(fixture.Expected["system/a.bin"]),"first verified file is installed immediately and survives cancellation");
     assert(!File.Exists(AppPaths.InstalledManifestPath),"partial install does not claim the complete release is installed");}
    // From here the large range flows again but slowly, at 25 ms per read, so the Read hook can
    // cancel it after a known prefix.
-   trimmed.ReadDelay=r=> r.Length>800000?25:1;
-   var requested=trimmed.Requests.Sum(r=>r.Length);
+   fixture.ReadDelay=r=> r.Length>800000?25:1;
+   var requested=fixture.Requests.Sum(r=>r.Length);
    // The archive includes the 3 MiB entry that is never requested, so fetching less than a third
    // of it shows only ranges were read.
-   assert(requested<trimmed.Payloads["pack-data.zip"].Length/3,"legacy ZIP update downloads only directory and required entry ranges");
+   assert(requested<fixture.Payloads["pack-data.zip"].Length/3,"legacy ZIP update downloads only directory and required entry ranges");
    long bytesBeforeResume=0;string part=null;
    using(var stop=new CancellationTokenSource())
    using(var locked=new FileStream(Path.Combine(root,"system/a.bin"),FileMode.Open,FileAccess.ReadWrite,FileShare.None))
    {
     // Cancels once 262144 bytes of the large range have been read, which leaves a partial .part
     // file between zero and the full 900000 bytes.
-    int read=0;trimmed.Read=(r,n)=>{if(r.Length>800000 && (read+=n)>=262144)stop.Cancel();};var cancelled=false;
-    try{trimmed.Service().UpdateAsync(config,stop.Token,false).GetAwaiter().GetResult();}catch(OperationCanceledException){cancelled=true;}
+    int read=0;fixture.Read=(r,n)=>{if(r.Length>800000 && (read+=n)>=262144)stop.Cancel();};var cancelled=false;
+    try{fixture.Service().UpdateAsync(config,stop.Token,false).GetAwaiter().GetResult();}catch(OperationCanceledException){cancelled=true;}
     // Exactly one partial file must remain: the prefix of the interrupted compressed file.
     part=Directory.GetFiles(Updater.SafePath(root,".brinevan-updater/downloads"),"*.part",SearchOption.AllDirectories).Single();
     bytesBeforeResume=new FileInfo(part).Length;
     assert(cancelled && bytesBeforeResume>0 && bytesBeforeResume<900000,"interrupted compressed file keeps its downloaded prefix inside the client folder");
     assert(!File.Exists(Path.Combine(root,"textures/b.utx")),"partial file never replaces the final client file");
    }
-   trimmed.Read=null;trimmed.Requests.Clear();using(var locked=new FileStream(Path.Combine(root,"system/a.bin"),FileMode.Open,FileAccess.ReadWrite,FileShare.None)){trimmed.Service().UpdateAsync(config,CancellationToken.None,false).GetAwaiter().GetResult();}
+   fixture.Read=null;fixture.Requests.Clear();using(var locked=new FileStream(Path.Combine(root,"system/a.bin"),FileMode.Open,FileAccess.ReadWrite,FileShare.None)){fixture.Service().UpdateAsync(config,CancellationToken.None,false).GetAwaiter().GetResult();}
    // Only the compressed b.utx range exceeds 600000 bytes. a.bin's entry and the directory reads
    // are much smaller.
-   var compressed=trimmed.Requests.Single(r=>r.Length>600000);
+   var compressed=fixture.Requests.Single(r=>r.Length>600000);
    // The resumed request must be about the full compressed size minus the saved prefix. The bounds
    // of -1000 and +500 bytes allow for Deflate overhead on random data.
    assert(compressed.Length<900500-bytesBeforeResume && compressed.Length>899000-bytesBeforeResume,"resume requests only the remaining compressed bytes");
-   assert(File.ReadAllBytes(Path.Combine(root,"textures/b.utx")).SequenceEqual(trimmed.Expected["textures/b.utx"]) && new FileInfo(Path.Combine(root,"system/empty.bin")).Length==0,"resumed ZIP and empty files pass final SHA-256 and are installed");
+   assert(File.ReadAllBytes(Path.Combine(root,"textures/b.utx")).SequenceEqual(fixture.Expected["textures/b.utx"]) && new FileInfo(Path.Combine(root,"system/empty.bin")).Length==0,"resumed ZIP and empty files pass final SHA-256 and are installed");
    assert(File.ReadAllText(Path.Combine(root,"system/options.ini"))=="player settings","incremental installation preserves the player's INI");
-   assert(ManifestValidator.TryLoadInstalled().Version==trimmed.Manifest.Version && !Directory.Exists(Updater.SafePath(root,".brinevan-updater/downloads")),"complete release is saved and local download cache is cleaned");
+   assert(ManifestValidator.TryLoadInstalled().Version==fixture.Manifest.Version && !Directory.Exists(Updater.SafePath(root,".brinevan-updater/downloads")),"complete release is saved and local download cache is cleaned");
    // The lock on b.utx makes any hashing fail, so the availability check must rely on saved
    // manifests alone.
-   trimmed.Requests.Clear();using(var locked=new FileStream(Path.Combine(root,"textures/b.utx"),FileMode.Open,FileAccess.ReadWrite,FileShare.None))
-   assert(trimmed.Service().CheckAsync(config,CancellationToken.None).GetAwaiter().GetResult()==UpdateAvailability.Current && trimmed.Requests.Count==0,"version check compares saved manifests without opening the client or downloading packages");
+   fixture.Requests.Clear();using(var locked=new FileStream(Path.Combine(root,"textures/b.utx"),FileMode.Open,FileAccess.ReadWrite,FileShare.None))
+   assert(fixture.Service().CheckAsync(config,CancellationToken.None).GetAwaiter().GetResult()==UpdateAvailability.Current && fixture.Requests.Count==0,"version check compares saved manifests without opening the client or downloading packages");
    // Hash and required/deleted list changes are outdated; an INI hash change is not a required game update.
    // A pending deletion is also a published obligation even when its file no longer exists.
-   var changed=JsonStore.Deserialize<UpdateManifest>(JsonStore.Serialize(trimmed.Manifest));changed.Version="v2";changed.Files[0].Sha256=new string('f',64);
-   assert(trimmed.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Outdated,"changed published hash marks the client outdated");
-   changed.Files[0].Sha256=trimmed.Manifest.Files[0].Sha256;changed.Files[2].Sha256=new string('e',64);
-   assert(trimmed.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Current,"a protected INI change does not advertise a required download");
+   var changed=JsonStore.Deserialize<UpdateManifest>(JsonStore.Serialize(fixture.Manifest));changed.Version="v2";changed.Files[0].Sha256=new string('f',64);
+   assert(fixture.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Outdated,"changed published hash marks the client outdated");
+   changed.Files[0].Sha256=fixture.Manifest.Files[0].Sha256;changed.Files[2].Sha256=new string('e',64);
+   assert(fixture.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Current,"a protected INI change does not advertise a required download");
    changed.DeletedFiles.Add("system/obsolete.bin");File.WriteAllText(Path.Combine(root,"system/obsolete.bin"),"old");
-   assert(trimmed.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Outdated,"pending published deletion marks the client outdated");
+   assert(fixture.Service().CheckAvailability(changed,CancellationToken.None)==UpdateAvailability.Outdated,"pending published deletion marks the client outdated");
    File.Delete(AppPaths.InstalledManifestPath);
    // A client with files but no saved baseline gives Unknown, neither Current nor Outdated.
-   assert(trimmed.Service().CheckAvailability(trimmed.Manifest,CancellationToken.None)==UpdateAvailability.Unknown,"existing client without a baseline is not falsely reported as current or outdated");
+   assert(fixture.Service().CheckAvailability(fixture.Manifest,CancellationToken.None)==UpdateAvailability.Unknown,"existing client without a baseline is not falsely reported as current or outdated");
    RawTests(folder,assert); ExistingClientRepair(folder,assert); DeletedSystemRepair(folder,assert);CacheFailureDiagnostics(folder,assert);
    CorruptFileRecovery(folder,assert);MissingCacheRecovery(folder,assert);InstalledCacheCleanup(folder,assert);FatalCacheCleanup(folder,assert);CorruptCacheCleanup(folder,assert);FileConflictDiagnostics(folder,assert);EarlyFailureDiagnostics(folder,assert);ExclusiveUpdate(folder,assert);
    LockedInstall(folder,assert);
@@ -597,7 +597,7 @@ namespace Brinevan
    {
     var files=new ResumableFiles(client,fixture.Release,"diagnostic-fixture");
     var downloaded=files.DownloadAsync(eligible,n=>{},n=>{},CancellationToken.None,null).GetAwaiter().GetResult();
-    var request=fixture.Requests.Count;
+    var requestCount=fixture.Requests.Count;
     var final=Updater.SafePath(files.FileDirectory(eligible),"file.download");
     var errorLog=Updater.SafePath(root,".brinevan-updater/update-error.log");
 
@@ -611,7 +611,7 @@ namespace Brinevan
      var firstLog=File.ReadAllText(errorLog);
      // 0x80070020 is the HRESULT for Windows code 32 (0x80070000 | 32). The request count is
      // unchanged, so a locked file must not trigger a redownload.
-     assert(sharing&&fixture.Requests.Count==request&&firstLog.Contains("phase=assemble-cache")&&firstLog.Contains(final)&&firstLog.Contains("HResult=0x80070020"),
+     assert(sharing&&fixture.Requests.Count==requestCount&&firstLog.Contains("phase=assemble-cache")&&firstLog.Contains(final)&&firstLog.Contains("HResult=0x80070020"),
       "a locked staging file records its exact path, phase and Windows sharing code without redownloading cache");
 
      // And if this primary log is also unavailable, the owned profile receives the captured original assembly
@@ -635,7 +635,7 @@ namespace Brinevan
     {
      // The original hash mapping still reports invalid, and only then does its inner cleanup diagnostic surface.
      bool invalid=false;try{files.AssembleAsync(eligible,downloaded,CancellationToken.None,null,null,null).GetAwaiter().GetResult();}catch(InvalidDataException){invalid=true;}
-     assert(invalid&&fixture.Requests.Count==request&&File.ReadAllText(errorLog).Contains("phase=discard-cache"),
+     assert(invalid&&fixture.Requests.Count==requestCount&&File.ReadAllText(errorLog).Contains("phase=discard-cache"),
       "blocked corrupt-cache cleanup is logged without masking or retrying the original integrity failure");
     }
     }
@@ -979,14 +979,14 @@ namespace Brinevan
    var outerDetails=details==null?null:details.Text;
    // The original text and HResult are kept, so later logging can be checked for leaving the
    // exception unchanged.
-   var originalMessage=capture.ToString();var originalN=capture.HResult;
+   var originalMessage=capture.ToString();var originalHResult=capture.HResult;
    var logPath=UpdateService.LogUpdateFailure("install",target,capture,source,Path.Combine(root,"profile"));
    var log=File.ReadAllText(logPath);
    assert(logPath==Updater.SafePath(root,".brinevan-updater/update-error.log") &&
     log.Contains("phase=install") && log.Contains(target) && log.Contains("source="+source) && log.Contains("targetState=directory") && log.Contains("targetChild="+retained) &&
-    log.Contains("attributes=Directory") && log.Contains("size=3") && log.Contains(originalMessage) && log.Contains("HResult=0x"+originalN.ToString("X8")) &&
+    log.Contains("attributes=Directory") && log.Contains("size=3") && log.Contains(originalMessage) && log.Contains("HResult=0x"+originalHResult.ToString("X8")) &&
     // Only Windows reports the failure as a 0x8007xxxx HResult that carries a Win32 code.
-    (Environment.OSVersion.Platform!=PlatformID.Win32NT || log.Contains("Win32Error="+(originalN&0xFFFF))) && log.Contains("clientRoot=") && log.Contains("gameDirectory=") && log.Contains("version=") && log.Contains("executable="),
+    (Environment.OSVersion.Platform!=PlatformID.Win32NT || log.Contains("Win32Error="+(originalHResult&0xFFFF))) && log.Contains("clientRoot=") && log.Contains("gameDirectory=") && log.Contains("version=") && log.Contains("executable="),
     "an installation conflict log contains source, target, directory child, version, client context, Windows code and original stack");
    var profile=Path.Combine(root,"profile");
    // Remove the temporary files, then make the target a different intact file. The outer exception still has the
@@ -1013,18 +1013,18 @@ namespace Brinevan
      var secondMessage="Installation failed while both diagnostic logs are locked";
      // The second exception reuses the first HResult but has its own message, so its new snapshot
      // must not replace the first exception's snapshot.
-     var secondCapture=new IOException(secondMessage,originalN);
-     var secondN=secondCapture.ToString();
+     var secondCapture=new IOException(secondMessage,originalHResult);
+     var secondText=secondCapture.ToString();
      var missing=UpdateService.LogUpdateFailure("install-unavailable",target,secondCapture,source,profile);
      var duplicateSnapshot=UpdateService.FailureDetails(secondCapture);
      // When both logs are locked LogUpdateFailure returns null. It still attaches a snapshot to
      // the new exception without changing either exception.
-     assert(missing==null && secondCapture.HResult==originalN && secondCapture.ToString()==secondN && duplicateSnapshot!=null &&
+     assert(missing==null && secondCapture.HResult==originalHResult && secondCapture.ToString()==secondText && duplicateSnapshot!=null &&
       duplicateSnapshot.Path==target && duplicateSnapshot.Text.Contains("phase=install-unavailable") &&
       duplicateSnapshot.Text.Contains("target="+target) && duplicateSnapshot.Text.Contains("source="+source) &&
       duplicateSnapshot.Text.Contains("targetState=file") && duplicateSnapshot.Text.Contains("sourceState=missing") &&
       duplicateSnapshot.Text.Contains("attributes=") && duplicateSnapshot.Text.Contains("size=3") &&
-      capture.HResult==originalN && capture.ToString()==originalMessage && UpdateService.FailureDetails(capture).Text==outerDetails,
+      capture.HResult==originalHResult && capture.ToString()==originalMessage && UpdateService.FailureDetails(capture).Text==outerDetails,
       "two unavailable diagnostic destinations preserve the first snapshot and original error before either log can be written");
     }
    }
@@ -1103,8 +1103,8 @@ namespace Brinevan
     assert(HashUtil.ComputeSha256(Path.Combine(root,eligible.Path))==eligible.Sha256 && !Directory.Exists(directory) && fixture.Requests.Count==1,
      "corrupt cached data is discarded, redownloaded once and installed without another update operation");
     // The cache directory depends on the asset id, so raising the id must change the path.
-    var firstReceipt=files.FileDirectory(eligible);asset.id++;
-    assert(firstReceipt!=files.FileDirectory(eligible),"replaced GitHub asset cannot reuse partial bytes from the previous asset");
+    var firstDirectory=files.FileDirectory(eligible);asset.id++;
+    assert(firstDirectory!=files.FileDirectory(eligible),"replaced GitHub asset cannot reuse partial bytes from the previous asset");
    }
   }
   private static void LockedInstall(string folder,Action<bool,string> assert)

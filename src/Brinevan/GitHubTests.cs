@@ -224,14 +224,14 @@ namespace Brinevan
                     remote.Files.Add(new UpdateFileRecord{Path="system/remote-empty.bin",Sha256=HashUtil.ComputeSha256(new byte[0]),Size=0});
                     ManifestValidator.Validate(remote);string remoteBefore=JsonStore.Serialize(remote);
                     var retainedBundles=new HashSet<string>(new[]{"pack-keep"+suffix,"pack-second"+suffix},StringComparer.Ordinal);
-                    var obsoleteCandidates=new List<UpdateFileRecord>();
-                    SyncService.RetainUnselectedFiles(remote,selectedPaths,retainedBundles,obsoleteCandidates);
-                    assert(obsoleteCandidates.Count==3 && obsoleteCandidates.Select(f=>f.Path).SequenceEqual(remote.Files.Skip(1).Select(f=>f.Path)),"selected merge retains all unselected remote files, including files absent locally, for schema "+schema);
-                    assert(obsoleteCandidates.Select(f=>JsonStore.Serialize(f)).SequenceEqual(remote.Files.Skip(1).Select(f=>JsonStore.Serialize(f))),"selected merge preserves unselected hashes, sizes and ZIP/range chunks for schema "+schema);
+                    var records=new List<UpdateFileRecord>();
+                    SyncService.RetainUnselectedFiles(remote,selectedPaths,retainedBundles,records);
+                    assert(records.Count==3 && records.Select(f=>f.Path).SequenceEqual(remote.Files.Skip(1).Select(f=>f.Path)),"selected merge retains all unselected remote files, including files absent locally, for schema "+schema);
+                    assert(records.Select(f=>JsonStore.Serialize(f)).SequenceEqual(remote.Files.Skip(1).Select(f=>JsonStore.Serialize(f))),"selected merge preserves unselected hashes, sizes and ZIP/range chunks for schema "+schema);
                     // Retained records must be fresh copies down to each chunk, so later packaging
-                    // cannot mutate the remote baseline through shared references. Line 183 checks
-                    // this by comparing the serialized remote with its earlier form.
-                    assert(!ReferenceEquals(obsoleteCandidates[0],remote.Files[1])&&!ReferenceEquals(obsoleteCandidates[0].Chunks,remote.Files[1].Chunks)&&obsoleteCandidates[0].Chunks.Zip(remote.Files[1].Chunks,(a,b)=>!ReferenceEquals(a,b)).All(v=>v),"selected merge deep-clones unselected file and chunk records for schema "+schema);
+                    // cannot mutate the remote baseline through shared references. A later assert
+                    // checks this by comparing the serialized remote with its earlier form.
+                    assert(!ReferenceEquals(records[0],remote.Files[1])&&!ReferenceEquals(records[0].Chunks,remote.Files[1].Chunks)&&records[0].Chunks.Zip(remote.Files[1].Chunks,(a,b)=>!ReferenceEquals(a,b)).All(v=>v),"selected merge deep-clones unselected file and chunk records for schema "+schema);
                     string bundles=Path.Combine(folder,"selected-bundles-"+schema);Directory.CreateDirectory(bundles);
                     var zipIndex=new Dictionary<string,Dictionary<string,ZipLocation>>(StringComparer.Ordinal);
                     if(schema==2)
@@ -240,16 +240,16 @@ namespace Brinevan
                         // can show that packaging leaves old ZIP locations alone and only adds
                         // entries for new bundles.
                         zipIndex["pack-keep.zip"]=new Dictionary<string,ZipLocation>{{"files/one.bin",new ZipLocation{Offset=7,Length=2,Size=2,Method=0}}};
-                        sync.BuildZipBundles(selected.IncludedFiles,obsoleteCandidates,bundles,CancellationToken.None,zipIndex);
+                        sync.BuildZipBundles(selected.IncludedFiles,records,bundles,CancellationToken.None,zipIndex);
                         assert(zipIndex["pack-keep.zip"]["files/one.bin"].Offset==7 && zipIndex.Count>1,"selected ZIP packaging preserves the existing ZIP index and adds only new bundles");
                     }
-                    else sync.BuildBundles(selected.IncludedFiles,obsoleteCandidates,bundles,CancellationToken.None);
+                    else sync.BuildBundles(selected.IncludedFiles,records,bundles,CancellationToken.None);
                     // Worked count: the remote has 4 files, 3 unselected ones are retained, and
                     // the 3 selected files are added. The remote root.dll record is dropped in
                     // favour of the new one, giving 3 + 3 = 6 = remote.Files.Count + 2.
-                    assert(obsoleteCandidates.Count==remote.Files.Count+2 && obsoleteCandidates.Count(f=>selectedPaths.Contains(f.Path))==3,"selected packaging replaces the selected remote record and adds only newly selected files for schema "+schema);
-                    assert(obsoleteCandidates.Single(f=>f.Path=="system/chatfilter.ini").Chunks.Count==0,"selected zero-byte file needs no ZIP/range chunks for schema "+schema);
-                    ManifestValidator.Validate(new UpdateManifest{SchemaVersion=schema,Files=obsoleteCandidates,ZipIndex=schema==2?zipIndex:null});
+                    assert(records.Count==remote.Files.Count+2 && records.Count(f=>selectedPaths.Contains(f.Path))==3,"selected packaging replaces the selected remote record and adds only newly selected files for schema "+schema);
+                    assert(records.Single(f=>f.Path=="system/chatfilter.ini").Chunks.Count==0,"selected zero-byte file needs no ZIP/range chunks for schema "+schema);
+                    ManifestValidator.Validate(new UpdateManifest{SchemaVersion=schema,Files=records,ZipIndex=schema==2?zipIndex:null});
                     assert(JsonStore.Serialize(remote)==remoteBefore,"selected merge and packaging leave the remote baseline and policy unchanged for schema "+schema);
                     // Once pack-second is no longer listed as retained, the unselected file that
                     // needs it cannot be republished intact, so the merge must throw rather than
@@ -288,13 +288,13 @@ namespace Brinevan
                 // Reconstruct and verify the real packaged artifact bytes.
                 foreach(string bundle in small.Chunks.Select(c=>c.Bundle).Distinct()) client.DownloadAssetToFileAsync(assets[bundle],null,Path.Combine(folder,bundle),CancellationToken.None).GetAwaiter().GetResult();
                 string staged=Path.Combine(folder,"staged");Directory.CreateDirectory(staged);new UpdateService(null).StageAndVerify(new List<UpdateFileRecord>{small},folder,staged,CancellationToken.None);lines.Add("PASS: downloaded live package bytes "+bytes+"; reconstructed SHA-256 matches "+small.Path);
-                var resumable=new ResumableFiles(client,release,"live-range-check");var chunk=small.Chunks[0];var asset2=assets[chunk.Bundle];
-                var remote=RemoteZip.LoadAsync(client,asset2,CancellationToken.None).GetAwaiter().GetResult();
-                var entry=remote.Entries[chunk.Entry]; var dataOffset=RemoteZip.DataOffsetAsync(client,asset2,entry,CancellationToken.None).GetAwaiter().GetResult();
+                var resumable=new ResumableFiles(client,release,"live-range-check");var chunk=small.Chunks[0];var bundleAsset=assets[chunk.Bundle];
+                var remote=RemoteZip.LoadAsync(client,bundleAsset,CancellationToken.None).GetAwaiter().GetResult();
+                var entry=remote.Entries[chunk.Entry]; var dataOffset=RemoteZip.DataOffsetAsync(client,bundleAsset,entry,CancellationToken.None).GetAwaiter().GetResult();
                 // Up to 64 bytes of the entry's compressed data are written as 0.part to imitate
                 // an interrupted download; PrepareAsync must then resume from that part and still
                 // produce the published hash.
-                int prefix=(int)Math.Min(64,entry.CompressedSize); if(prefix>0){string dir=resumable.FileDirectory(small);Directory.CreateDirectory(dir);File.WriteAllBytes(Path.Combine(dir,"0.part"),client.ReadRangeAsync(asset2,dataOffset,prefix,CancellationToken.None).GetAwaiter().GetResult());}
+                int prefix=(int)Math.Min(64,entry.CompressedSize); if(prefix>0){string dir=resumable.FileDirectory(small);Directory.CreateDirectory(dir);File.WriteAllBytes(Path.Combine(dir,"0.part"),client.ReadRangeAsync(bundleAsset,dataOffset,prefix,CancellationToken.None).GetAwaiter().GetResult());}
                 long resumedBytes=0;var file=resumable.PrepareAsync(small,n=>resumedBytes+=n,_=>{},CancellationToken.None).GetAwaiter().GetResult();
                 lines.Add("PASS: live ZIP entry Range download resumed after "+prefix+" bytes, fetched "+resumedBytes+"; SHA-256 "+HashUtil.ComputeSha256(file));if(HashUtil.ComputeSha256(file)!=small.Sha256) throw new InvalidDataException("Live range file hash mismatch");
                 lines.Add("Read-only GitHub check; no release changes, no game client installation.");

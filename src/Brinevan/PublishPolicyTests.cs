@@ -148,8 +148,7 @@ namespace Brinevan
                 }
                 if (request.Method == HttpMethod.Post && request.RequestUri.Host == "uploads.github.com" && request.RequestUri.AbsolutePath == "/repos/fixture/policy/releases/73/assets")
                 {
-                    string query = request.RequestUri.Query.TrimStart('?');
-                    string[] parts = query.Split('&');
+                    string[] parts = request.RequestUri.Query.TrimStart('?').Split('&');
                     string name = Uri.UnescapeDataString(parts.Single(part => part.StartsWith("name=", StringComparison.Ordinal)).Substring(5));
                     byte[] bytes = await request.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     token.ThrowIfCancellationRequested();
@@ -171,8 +170,7 @@ namespace Brinevan
                 if (request.Method.Method == "PATCH" && request.RequestUri.Host == "api.github.com" && request.RequestUri.AbsolutePath.StartsWith("/repos/fixture/policy/releases/assets/", StringComparison.Ordinal))
                 {
                     long id = long.Parse(request.RequestUri.Segments.Last());
-                    string text = await request.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    string name = AlveBex.JsonStore.Deserialize<AlveBex.GitHubAsset>(text).name;
+                    string name = AlveBex.JsonStore.Deserialize<AlveBex.GitHubAsset>(await request.Content.ReadAsStringAsync().ConfigureAwait(false)).name;
                     AlveBex.GitHubAsset asset = fixture.Release.assets.Single(a => a.id == id);
                     // A rename onto an existing name returns 422. Promotion therefore fails unless
                     // any older asset with that name has been dealt with first.
@@ -344,7 +342,7 @@ namespace Brinevan
             }
             // Each published file is rebuilt from its chunks and must match the local bytes
             // exactly.
-            assert(result.ChangedFiles == changedPaths.Length && payload == changedPaths.Sum(p => (long)fixture.Local[p].LongLength) &&
+            assert(result.ChangedFiles == changedPaths.Length && payload == changedPaths.Sum(p => fixture.Local[p].LongLength) &&
                 changedPaths.All(path => Reconstruct(records[path], handler, manifest.SchemaVersion).SequenceEqual(fixture.Local[path])), prefix + "packages include ordinary INI defaults while excluding personal voice and cache data");
             // Publishing is read-only on the client folder. Even the excluded and locked files
             // must keep their original bytes.
@@ -373,14 +371,14 @@ namespace Brinevan
             {
                 var handler = new Handler(fixture);
                 AlveBex.SyncService sync = new AlveBex.SyncService(null, 1024, () => new AlveBex.GitHubReleaseClient(handler, false));
-                Exception missing = null;
+                Exception failure = null;
                 // The file is locked and then explicitly selected. The publisher must reject it
                 // with InvalidDataException before opening it, so no upload happens. The callback
                 // is null because no confirmation should ever be reached.
                 using (FileStream locked = new FileStream(fixture.Full(path), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                     try { sync.SyncSelectedAsync(fixture.Config, "fixture-token", new[] { fixture.Full(path) }, CancellationToken.None, null).GetAwaiter().GetResult(); }
-                    catch (Exception ex) { missing = ex; }
-                assert(missing is InvalidDataException && handler.Uploads.Count == 0, "selected PreserveIni=" + fixture.Config.PreserveIni + ": excluded selection is rejected before reading or uploading " + path);
+                    catch (Exception ex) { failure = ex; }
+                assert(failure is InvalidDataException && handler.Uploads.Count == 0, "selected PreserveIni=" + fixture.Config.PreserveIni + ": excluded selection is rejected before reading or uploading " + path);
             }
         }
 
@@ -398,8 +396,7 @@ namespace Brinevan
                 // counts as changed.
                 File.WriteAllBytes(fixture.Full(path), bytes);
                 AlveBex.UpdateFileRecord file = fixture.Manifest.Files.Single(f => f.Path == path);
-                DateTime stamp = File.GetLastWriteTimeUtc(fixture.Full(path));
-                file.LastWriteUtcTicks = stamp.Ticks;
+                file.LastWriteUtcTicks = File.GetLastWriteTimeUtc(fixture.Full(path)).Ticks;
             }
             var handler = new Handler(fixture);
             AlveBex.SyncService sync = new AlveBex.SyncService(null, 1024, () => new AlveBex.GitHubReleaseClient(handler, false));

@@ -95,8 +95,7 @@ namespace Brinevan
                 if (method == "POST" && request.RequestUri.Host == "uploads.github.com" &&
                     request.RequestUri.AbsolutePath == "/repos/fixture/selected/releases/73/assets")
                 {
-                    string query = request.RequestUri.Query.TrimStart('?');
-                    string nameArg = query.Split('&').Single(part => part.StartsWith("name=", StringComparison.Ordinal));
+                    string nameArg = request.RequestUri.Query.TrimStart('?').Split('&').Single(part => part.StartsWith("name=", StringComparison.Ordinal));
                     string name = Uri.UnescapeDataString(nameArg.Substring(5));
                     byte[] bytes = await request.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     token.ThrowIfCancellationRequested();

@@ -27,10 +27,10 @@ public static class SelfTests
         assert(!persisted.Contains("github")
             && !persisted.Contains("ManifestSource"),
             "GitHub update source is absent from player settings JSON");
-        var accessPreserved = profile.LoadSettings();
-        assert(accessPreserved.Executable == "system/l2.exe"
-            && accessPreserved.SelectedAccount == "fixture"
-            && accessPreserved.UpdateIncomplete,
+        var preferencesPreserved = profile.LoadSettings();
+        assert(preferencesPreserved.Executable == "system/l2.exe"
+            && preferencesPreserved.SelectedAccount == "fixture"
+            && preferencesPreserved.UpdateIncomplete,
             "player preferences survive source removal");
 
         var client = Path.Combine(folder, "config-client");
@@ -42,12 +42,12 @@ public static class SelfTests
         // and still pick up the policy fields next to them.
         File.WriteAllText(AlveBex.AppPaths.ConfigPath, AlveBex.JsonStore.Serialize(
             new { Repository = "attacker/fake", ReleaseTag = "unsafe", ExcludedExtensions = ".log", ExcludedDirectories = "Screenshots", PreserveIni = true }));
-        var updater = AlveBex.ConfigStore.Load();
-        assert(updater.Repository == "sample-owner/upd" && updater.ReleaseTag == "client-latest",
+        var config = AlveBex.ConfigStore.Load();
+        assert(config.Repository == "sample-owner/upd" && config.ReleaseTag == "client-latest",
             "legacy JSON cannot override the embedded repository or release");
         // Saving the loaded config rewrites the file, which is what removes the source keys from
         // disk. The next assert depends on this save.
-        AlveBex.ConfigStore.Save(updater);
+        AlveBex.ConfigStore.Save(config);
         assert(!File.ReadAllText(AlveBex.AppPaths.ConfigPath).Contains("Repository")
             && !File.ReadAllText(AlveBex.AppPaths.ConfigPath).Contains("ReleaseTag"),
             "saving update policies removes GitHub configuration from JSON");
@@ -135,10 +135,10 @@ public static class SelfTests
         // than treat the file as corrupt and overwrite it with defaults.
         using (var locked = new FileStream(settingsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
-            var tampered = false;
+            var readFailed = false;
             try { storage.LoadSettings(); }
-            catch (IOException) { tampered = true; }
-            assert(tampered, "settings read errors are not treated as corrupt JSON");
+            catch (IOException) { readFailed = true; }
+            assert(readFailed, "settings read errors are not treated as corrupt JSON");
         }
     }
 
@@ -146,8 +146,8 @@ public static class SelfTests
     {
         // Fixtures go beside the output file in a unique GUID-named folder, so repeated runs never
         // share state.
-        var repositoryRoot = Path.GetDirectoryName(Path.GetFullPath(output));
-        var folder = Path.Combine(repositoryRoot, "fixtures-" + Guid.NewGuid().ToString("N"));
+        var root = Path.GetDirectoryName(Path.GetFullPath(output));
+        var folder = Path.Combine(root, "fixtures-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var results = new List<string>();
         Action<bool, string> assert = (condition, name) =>

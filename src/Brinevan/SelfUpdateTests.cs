@@ -265,10 +265,10 @@ class Fixture {
                     assert(original.WaitForExit(10000) && helper.WaitForExit(15000), name + ": original process exits and helper finishes");
                     if (name == "success")
                     {
-                        string commitMarker = Path.Combine(prepared.Directory, "done");
+                        string doneMarker = Path.Combine(prepared.Directory, "done");
                         // The done marker reading "updated" is the helper's confirmation that the
                         // new EXE booted in a separate process.
-                        assert(helper.ExitCode == 0 && HashUtil.ComputeSha256(installed) == prepared.Release.Sha256 && File.ReadAllText(commitMarker) == "updated",
+                        assert(helper.ExitCode == 0 && HashUtil.ComputeSha256(installed) == prepared.Release.Sha256 && File.ReadAllText(doneMarker) == "updated",
                             "new EXE replaces old and confirms startup in a new process");
                         handoff.GetAwaiter().GetResult();
                         assert(handoff.Status == TaskStatus.RanToCompletion, "bootstrap can hand off to elevation after the helper commits done=updated");

@@ -147,12 +147,12 @@ namespace Brinevan
                 fixture.FailHistory = true;
                 SupportChatException failure = null;
                 try { fixture.Client.ReadHistoryAsync(SessionId, TicketId, CancellationToken.None).GetAwaiter().GetResult(); } catch (SupportChatException error) { failure = error; }
-                assert(failure != null && Convert.ToInt32(failure.StatusCode) == 503 && !string.IsNullOrWhiteSpace(failure.ErrorCode), "HTTP 503 is returned as a typed support error");
+                assert(failure != null && failure.StatusCode == 503 && !string.IsNullOrWhiteSpace(failure.ErrorCode), "HTTP 503 is returned as a typed support error");
                 fixture.FailHistory = false;
                 fixture.FailSend = true;
                 failure = null;
                 try { fixture.Client.SendAsync(SendRequest("Retry message"), CancellationToken.None).GetAwaiter().GetResult(); } catch (SupportChatException error) { failure = error; }
-                assert(failure != null && Convert.ToInt32(failure.StatusCode) == 503, "a failed send is not reported as successful");
+                assert(failure != null && failure.StatusCode == 503, "a failed send is not reported as successful");
             }
 
             HttpImageCancellation(assert);
@@ -269,14 +269,14 @@ namespace Brinevan
             loaded.Draft = "private fixture draft";
             loaded.Name = "Fixture Player";
             loaded.Telegram = "@fixture_player";
-            var originalCursor = new SupportChatNotificationCursor(loaded);
+            var cursor = new SupportChatNotificationCursor(loaded);
             var freshHistory = new SupportChatHistory { TicketId = TicketId, Messages = new List<SupportChatMessage> { Message("old-gm", "gm", "An old reply"), Message("old-user", "user", "Old question") } };
             // The first history seen only records a baseline, so replies already there when the
             // profile was created never notify.
-            assert(originalCursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "first history is a baseline without notifications for old replies");
+            assert(cursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "first history is a baseline without notifications for old replies");
             storage.Save(loaded);
             loaded = storage.Load();
-            originalCursor = new SupportChatNotificationCursor(loaded);
+            cursor = new SupportChatNotificationCursor(loaded);
             assert(loaded.SessionId == firstSessionId && loaded.TicketId == TicketId && loaded.Draft == "private fixture draft" && loaded.Name == "Fixture Player" && loaded.Telegram == "@fixture_player", "session, ticket, draft and contact survive profile reopening");
             // The draft is looked for as UTF-8 text in the saved file. Finding it would mean the
             // profile was written unprotected.
@@ -285,37 +285,37 @@ namespace Brinevan
             freshHistory.Messages.Add(Message("new-user", "user", "Own question"));
             freshHistory.Messages.Add(Message("new-system", "system", "Ticket update"));
             freshHistory.Messages.Add(Message("new-gm", "gm", "New operator reply"));
-            var notifications = originalCursor.Observe(freshHistory);
+            var notifications = cursor.Observe(freshHistory);
             assert(notifications.Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "new-gm" }) && loaded.UnreadMessageIds.SequenceEqual(new[] { "new-gm" }), "only a new GM reply becomes pending and unread");
             // The pending reply is returned again on each poll until acknowledged, but it is added
             // to the unread list only once.
-            assert(originalCursor.Observe(freshHistory).Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "new-gm" }) && loaded.UnreadMessageIds.Count == 1, "repeated polling does not duplicate pending notifications or unread state");
+            assert(cursor.Observe(freshHistory).Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "new-gm" }) && loaded.UnreadMessageIds.Count == 1, "repeated polling does not duplicate pending notifications or unread state");
 
             storage.Save(loaded);
             loaded = storage.Load();
-            originalCursor = new SupportChatNotificationCursor(loaded);
+            cursor = new SupportChatNotificationCursor(loaded);
             // Pending state is stored in the profile, so a restart before Acknowledge delivers the
             // same reply again.
-            assert(originalCursor.Observe(freshHistory).Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "new-gm" }), "a pending reply survives restart until notification acknowledgement");
-            originalCursor.Acknowledge(new[] { "new-gm" });
+            assert(cursor.Observe(freshHistory).Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "new-gm" }), "a pending reply survives restart until notification acknowledgement");
+            cursor.Acknowledge(new[] { "new-gm" });
             storage.Save(loaded);
             loaded = storage.Load();
-            originalCursor = new SupportChatNotificationCursor(loaded);
+            cursor = new SupportChatNotificationCursor(loaded);
             // Acknowledge clears only the notification. The unread mark stays until MarkRead.
-            assert(originalCursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.SequenceEqual(new[] { "new-gm" }), "an acknowledged notification is not repeated after restart while unread state remains");
-            originalCursor.MarkRead(new[] { "new-gm" });
+            assert(cursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.SequenceEqual(new[] { "new-gm" }), "an acknowledged notification is not repeated after restart while unread state remains");
+            cursor.MarkRead(new[] { "new-gm" });
             storage.Save(loaded);
             loaded = storage.Load();
-            originalCursor = new SupportChatNotificationCursor(loaded);
-            assert(originalCursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "reading the chat clears unread state and does not re-notify on restart");
+            cursor = new SupportChatNotificationCursor(loaded);
+            assert(cursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "reading the chat clears unread state and does not re-notify on restart");
 
             // An empty successful history must not count as a change that brings old replies back
             // or marks them unread.
-            assert(originalCursor.Observe(new SupportChatHistory { TicketId = TicketId }).Count == 0, "an empty successful history does not invent an unread reply");
+            assert(cursor.Observe(new SupportChatHistory { TicketId = TicketId }).Count == 0, "an empty successful history does not invent an unread reply");
             storage.Save(loaded);
             loaded = storage.Load();
-            originalCursor = new SupportChatNotificationCursor(loaded);
-            assert(originalCursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "restoring history after an empty response does not repeat a read or acknowledged GM reply");
+            cursor = new SupportChatNotificationCursor(loaded);
+            assert(cursor.Observe(freshHistory).Count == 0 && loaded.UnreadMessageIds.Count == 0, "restoring history after an empty response does not repeat a read or acknowledged GM reply");
 
             using (var outage = new SupportChatTests.Fixture())
             {
@@ -325,13 +325,13 @@ namespace Brinevan
                 // The 503 throws before Observe runs, and the exception is dropped on purpose. The
                 // cursor is saved untouched, so after the outage it still has to find
                 // "after-outage".
-                try { originalCursor.Observe(outage.Client.ReadHistoryAsync(firstSessionId, TicketId, CancellationToken.None).GetAwaiter().GetResult()); } catch (SupportChatException) { }
+                try { cursor.Observe(outage.Client.ReadHistoryAsync(firstSessionId, TicketId, CancellationToken.None).GetAwaiter().GetResult()); } catch (SupportChatException) { }
                 storage.Save(loaded);
                 loaded = storage.Load();
-                originalCursor = new SupportChatNotificationCursor(loaded);
+                cursor = new SupportChatNotificationCursor(loaded);
                 assert(!loaded.Notifications.SeenMessageIds.Contains("after-outage") && loaded.UnreadMessageIds.Count == 0, "a 503 does not advance or discard the saved notification cursor");
                 outage.FailHistory = false;
-                var recovered = originalCursor.Observe(outage.Client.ReadHistoryAsync(firstSessionId, TicketId, CancellationToken.None).GetAwaiter().GetResult());
+                var recovered = cursor.Observe(outage.Client.ReadHistoryAsync(firstSessionId, TicketId, CancellationToken.None).GetAwaiter().GetResult());
                 assert(recovered.Select(delegate(SupportChatMessage message) { return message.Id; }).SequenceEqual(new[] { "after-outage" }), "a reply missed during a 503 is delivered after recovery");
             }
         }

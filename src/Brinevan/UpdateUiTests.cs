@@ -24,9 +24,9 @@ namespace Brinevan
 			var storage = new Storage(Path.Combine(folder, "resume-ui-profile"));
 			storage.SaveSettings(new Settings { ManifestSource =
 				"https://github.com/quanevel/upd/releases/tag/client-latest" });
-			var profile = new Launcher(storage, false, root, false, true);
-			var window = profile.Window;
-			profile.VersionCheck = cancellation => fixture.Service(null)
+			var launcher = new Launcher(storage, false, root, false, true);
+			var window = launcher.Window;
+			launcher.VersionCheck = cancellation => fixture.Service(null)
 				.CheckAsync(new UpdaterConfig(), cancellation);
 			Show(window);
 			UiTests.WaitFor(window, () =>
@@ -34,41 +34,41 @@ namespace Brinevan
 			assert(((TextBlock)window.FindName("StatusDetail")).Text == "Требуется обновление"
 				&& fixture.Requests.Count == 0,
 				"startup shows outdated client without downloading game files");
-			profile.Render(Path.Combine(Path.GetDirectoryName(output), "outdated-ru-preview.png"));
+			launcher.Render(Path.Combine(Path.GetDirectoryName(output), "outdated-ru-preview.png"));
 			((ToggleButton)window.FindName("UpdateMenuToggle")).IsChecked = true;
-			UiTests.RenderUpdateMenu(profile,
+			UiTests.RenderUpdateMenu(launcher,
 				Path.Combine(Path.GetDirectoryName(output), "update-menu-ru-preview.png"));
 			((ToggleButton)window.FindName("UpdateMenuToggle")).IsChecked = false;
 			// The live text combines the existing download status with AlveBex's estimate.
 			// This isolates how the footer presentation changes as that supplied text changes.
-			profile.SetStatus("Готово файлов: 40 из 4498", "Файл: animations/LineageMonsters5.ukx  " +
+			launcher.SetStatus("Готово файлов: 40 из 4498", "Файл: animations/LineageMonsters5.ukx  " +
 				"•  22.2 MB/sec", 37, "Осталось примерно: " + AlveBex.DownloadEstimate.Duration(8100));
 			assert(((TextBlock)window.FindName("FooterStatus")).Text ==
 				"Осталось примерно: 2 ч 15 мин" &&
 				((ProgressBar)window.FindName("Progress")).Value == 37 &&
 				((TextBlock)window.FindName("Percent")).Text == "37%",
 				"remaining time replaces the footer hint and preserves the existing progress and percentage");
-			profile.Render(Path.Combine(Path.GetDirectoryName(output), "remaining-ru-preview.png"));
+			launcher.Render(Path.Combine(Path.GetDirectoryName(output), "remaining-ru-preview.png"));
 			Click((Button)window.FindName("LanguageButton"));
 			assert(((TextBlock)window.FindName("StatusTitle")).Text ==
 				"Game client is out of date" && ((TextBlock)window.FindName("StatusDetail")).Text ==
 				"An update is required", "outdated client status switches to English");
-			profile.Render(Path.Combine(Path.GetDirectoryName(output), "outdated-en-preview.png"));
+			launcher.Render(Path.Combine(Path.GetDirectoryName(output), "outdated-en-preview.png"));
 			((ToggleButton)window.FindName("UpdateMenuToggle")).IsChecked = true;
-			UiTests.RenderUpdateMenu(profile, Path.Combine(Path.GetDirectoryName(output),
+			UiTests.RenderUpdateMenu(launcher, Path.Combine(Path.GetDirectoryName(output),
 				"update-menu-en-preview.png"));
 			((ToggleButton)window.FindName("UpdateMenuToggle")).IsChecked = false;
-			profile.SetStatus("Files ready: 40 of 4498", "File: animations/LineageMonsters5." +
+			launcher.SetStatus("Files ready: 40 of 4498", "File: animations/LineageMonsters5." +
 				"ukx  •  22.2 MB/sec", 37, Locale.T("Осталось примерно: ") +
 				AlveBex.DownloadEstimate.Duration(8100));
 			assert(((TextBlock)window.FindName("FooterStatus")).Text ==
 				"Time remaining: about 2 h 15 min", "download footer displays localized remaining time in English");
-			profile.Render(Path.Combine(Path.GetDirectoryName(output), "remaining-en-preview.png"));
+			launcher.Render(Path.Combine(Path.GetDirectoryName(output), "remaining-en-preview.png"));
 			Click((Button)window.FindName("LanguageButton"));
 			var closed = false;
 			var remainingReported = false;
 			window.Closed += delegate { closed = true; };
-			profile.GitHubUpdater = report => fixture.Service(progress =>
+			launcher.GitHubUpdater = report => fixture.Service(progress =>
 			{
 				if (!string.IsNullOrEmpty(progress.RemainingText)) remainingReported = true;
 				report(progress);
@@ -84,12 +84,12 @@ namespace Brinevan
 				"system/a.bin")), "closing an active updater saves installed files and closes automatically after cancellation");
 			assert(remainingReported, "real download progress supplies remaining-time text to the UI bridge");
 
-			profile = new Launcher(storage, false, root, false, true);
-			window = profile.Window;
-			profile.VersionCheck = cancellation => fixture.Service(null)
+			launcher = new Launcher(storage, false, root, false, true);
+			window = launcher.Window;
+			launcher.VersionCheck = cancellation => fixture.Service(null)
 				.CheckAsync(new UpdaterConfig(), cancellation);
 			var updatesStarted = 0;
-			profile.GitHubUpdater = report =>
+			launcher.GitHubUpdater = report =>
 			{
 				updatesStarted++;
 				return fixture.Service(report);
@@ -97,7 +97,7 @@ namespace Brinevan
 			Show(window);
 			assert(((Button)window.FindName("CheckFiles")).Content.ToString() == "Докачать клиент",
 				"reopening an interrupted update offers Resume update");
-			profile.Render(Path.Combine(Path.GetDirectoryName(output), "resume-ru-preview.png"));
+			launcher.Render(Path.Combine(Path.GetDirectoryName(output), "resume-ru-preview.png"));
 			var toggle = (ToggleButton)window.FindName("UpdateMenuToggle");
 			var menu = (Popup)window.FindName("UpdateActionsMenu");
 			var repairButton = (Button)window.FindName("RepairClientAction");
@@ -108,14 +108,14 @@ namespace Brinevan
 			// neither swaps nor cancels the active token.
 			var cancellationField = typeof(Launcher).GetField("cancellation",
 				BindingFlags.Instance | BindingFlags.NonPublic);
-			var activeCancellation = (CancellationTokenSource)cancellationField.GetValue(profile);
+			var activeCancellation = (CancellationTokenSource)cancellationField.GetValue(launcher);
 			assert(!menu.IsOpen && !toggle.IsEnabled && !repairButton.IsEnabled &&
 				((Button)window.FindName("CheckFiles")).IsEnabled &&
 				((Button)window.FindName("CheckFiles")).Content.ToString() == "Отменить",
 				"starting an update closes and disables repair actions while preserving Cancel");
 			var startedBeforeRepair = updatesStarted;
 			Click(repairButton);
-			assert(updatesStarted == startedBeforeRepair && ReferenceEquals(cancellationField.GetValue(profile),
+			assert(updatesStarted == startedBeforeRepair && ReferenceEquals(cancellationField.GetValue(launcher),
 				activeCancellation) && !activeCancellation.IsCancellationRequested,
 				"a repair click during an update neither starts another update nor cancels the active download");
 			UiTests.WaitFor(window, () => ((Button)window.FindName("Play")).IsEnabled);
@@ -128,7 +128,7 @@ namespace Brinevan
 				"Для автоматического входа выберите сохранённый аккаунт",
 				"remaining-time footer resets after the download finishes");
 
-			var check = profile.RefreshVersionAsync();
+			var check = launcher.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
 			check.GetAwaiter().GetResult();
 			assert(((TextBlock)window.FindName("StatusTitle")).Text == "Клиент актуален",
@@ -157,20 +157,20 @@ namespace Brinevan
 			fixture.Manifest.Version = "newer";
 			// A changed version and hash simulate a later publication for the next metadata check.
 			fixture.Manifest.Files[0].Sha256 = new string('f', 64);
-			check = profile.RefreshVersionAsync();
+			check = launcher.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
 			check.GetAwaiter().GetResult();
 			assert(((TextBlock)window.FindName("StatusTitle")).Text ==
 				"Клиент игры устарел", "later publication is detected while the updater remains open");
 
-			profile.VersionCheck = cancellation => Task.FromResult(UpdaterAvailability.Current);
-			check = profile.RefreshVersionAsync();
+			launcher.VersionCheck = cancellation => Task.FromResult(UpdaterAvailability.Current);
+			check = launcher.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
-			profile.VersionCheck = cancellation => Task.Run(new Func<UpdaterAvailability>(() =>
+			launcher.VersionCheck = cancellation => Task.Run(new Func<UpdaterAvailability>(() =>
 			{
 				throw new System.IO.IOException("Fixture offline");
 			}));
-			check = profile.RefreshVersionAsync();
+			check = launcher.RefreshVersionAsync();
 			UiTests.WaitFor(window, () => check.IsCompleted);
 			assert(((TextBlock)window.FindName("StatusTitle")).Text ==
 				"Не удалось проверить обновления",
@@ -179,8 +179,8 @@ namespace Brinevan
 			// The check stays pending until after the window closes, so the late result must not
 			// change the status text.
 			var pending = new TaskCompletionSource<UpdaterAvailability>();
-			profile.VersionCheck = cancellation => pending.Task;
-			check = profile.RefreshVersionAsync();
+			launcher.VersionCheck = cancellation => pending.Task;
+			check = launcher.RefreshVersionAsync();
 			var unchanged = ((TextBlock)window.FindName("StatusTitle")).Text;
 			window.Close();
 			pending.SetResult(UpdaterAvailability.Current);

@@ -38,8 +38,8 @@ namespace Brinevan
 			Directory.CreateDirectory(nested);
 			var nestedFile = Path.Combine(nested, "l2voice_ui_" + stalePid + ".ini");
 			File.WriteAllText(nestedFile, "nested fixture");
-			var self = Path.Combine(clientRoot, "l2voice_ui_" + stalePid + ".ini");
-			File.WriteAllText(self, "root fixture");
+			var rootFile = Path.Combine(clientRoot, "l2voice_ui_" + stalePid + ".ini");
+			File.WriteAllText(rootFile, "root fixture");
 			// A folder with a valid stale name must survive, because only files are enumerated.
 			var stalePidDirectory = Path.Combine(system, "l2voice_ui_" + (stalePid - 1) + ".ini");
 			Directory.CreateDirectory(stalePidDirectory);
@@ -54,7 +54,7 @@ namespace Brinevan
 			var preserved = true;
 			foreach (var name in retained)
 				preserved &= File.ReadAllText(Path.Combine(system, name)) == "retained fixture";
-			assert(preserved && File.Exists(nestedFile) && File.Exists(self) &&
+			assert(preserved && File.Exists(nestedFile) && File.Exists(rootFile) &&
 				Directory.Exists(stalePidDirectory),
 				"voice cleanup leaves preferences, legacy names, invalid PIDs, directories and files outside system top level untouched");
 
